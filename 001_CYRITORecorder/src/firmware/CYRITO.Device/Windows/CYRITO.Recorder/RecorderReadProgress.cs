@@ -1,0 +1,3 @@
+namespace CYRITO.Recorder;
+
+public sealed record RecorderReadProgress(int RecordsRead, int? TotalRecords);
