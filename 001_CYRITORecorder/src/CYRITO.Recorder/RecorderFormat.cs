@@ -3,7 +3,7 @@ namespace CYRITO.Recorder;
 public sealed record RecorderRecord {
     public int Index { get; init; }
 
-    public RecorderTimestamp Time { get; init; } = new RecorderTimestamp(Second: 0);
+    public RecorderTimestamp Time { get; init; } = new RecorderTimestamp(null, 1, 1, 0, 0);
 
     public RecorderTimeBasis TimeBasis { get; init; }
 

@@ -30,7 +30,6 @@ using NORNEZO.Parameter;
 using NORNEZO.View.NastawyControls;
 
 using Xceed.Wpf.Toolkit;
-using Xceed.Wpf.Toolkit.Primitives;
 
 namespace NORNEZO.View
 {

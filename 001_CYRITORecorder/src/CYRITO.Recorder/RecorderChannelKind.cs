@@ -1,0 +1,7 @@
+namespace CYRITO.Recorder;
+
+public enum RecorderChannelKind {
+    Temperature = 0,
+    Digital,
+    State
+}

@@ -1,0 +1,11 @@
+namespace CYRITO.Recorder;
+
+public enum RecorderCsvError {
+    EmptyFile,
+    DuplicateColumn,
+    MissingColumns,
+    TooManyRecords,
+    InvalidRow,
+    UnsupportedVersion,
+    InvalidValue
+}

@@ -1,0 +1,5 @@
+namespace CYRITO.Recorder;
+
+public enum RecorderProtocol {
+    Unknown = 0
+}

@@ -1,0 +1,7 @@
+namespace CYRITO.Recorder;
+
+public enum RecorderTimeBasis {
+    Absolute,
+    MissingYear,
+    FileDataTime
+}

@@ -1,0 +1,9 @@
+namespace CYRITO.Recorder;
+
+public enum RecorderTimeRange {
+    Day,
+    ThreeDays,
+    Week,
+    Month,
+    TwoMonths
+}
