@@ -23,6 +23,7 @@ namespace NORNEZO
 
         protected override void OnStartup(StartupEventArgs e)
         {
+            Authorization.AccessPolicy.ConfigureParameterAccessProfiles(Authorization.ApprovedParameterAccessProfiles.All);
             try
             {
                 var notices = UserDataMigration.Initialize(UserDataStore.Current, AppContext.BaseDirectory, Environment.CurrentDirectory,
@@ -32,6 +33,7 @@ namespace NORNEZO
                 ParameterDisplaySettings.Default.Reload();
                 _ = ParameterDisplaySettings.Default.CategorizeParameters;
                 LocalizationService.Initialize();
+                LocalizationService.CopyStringsTo(Resources);
                 Class.Util.InitDirectories();
                 _userDataInitialized = true;
                 if (notices.Count > 0)

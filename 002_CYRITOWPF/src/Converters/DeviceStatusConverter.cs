@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Data;
-using NORNEZO.Communication.Results.DEV_STATUS;
+using static NORNEZO.Communication.Results.DEV_STATUS;
 
 namespace NORNEZO.Converters;
 
@@ -45,7 +45,7 @@ public class DeviceStatusConverter : IValueConverter
             // NONE = 0 - всегда выводится только слово None
             // остальные значения выводятся списком только те, которые есть в байте статуса
             case AlarmReg alarms:
-                result = ConvertFlagsEnum(alarms, AlarmReg.NONE, f => f switch
+                result = ConvertFlagsEnum(alarms, AlarmReg.None, f => f switch
                 {
                     AlarmReg.A1  => Localization.LocalizationService.GetString("Status_SensorA1"),
                     AlarmReg.A3  => Localization.LocalizationService.GetString("Status_SensorA3"),
@@ -55,7 +55,7 @@ public class DeviceStatusConverter : IValueConverter
                 break;
 
             case DO_Reg doRegs:
-                result = ConvertFlagsEnum(doRegs, DO_Reg.NONE, f => f switch
+                result = ConvertFlagsEnum(doRegs, DO_Reg.None, f => f switch
                 {
                     DO_Reg.DO1  => "DO1",
                     DO_Reg.DO2  => "DO2",
@@ -69,11 +69,11 @@ public class DeviceStatusConverter : IValueConverter
                 break;
 
             case DI_Reg diRegs:
-                result = ConvertFlagsEnum(diRegs, DI_Reg.NONE, f => f == DI_Reg.DI1 ? "DI1" : f.ToString());
+                result = ConvertFlagsEnum(diRegs, DI_Reg.None, f => f == DI_Reg.DI1 ? "DI1" : f.ToString());
                 break;
 
             case TemperatureSensorFault faults:
-                result = ConvertFlagsEnum(faults, TemperatureSensorFault.NONE, f => f switch
+                result = ConvertFlagsEnum(faults, TemperatureSensorFault.None, f => f switch
                 {
                     TemperatureSensorFault.C1 => "C1",
                     TemperatureSensorFault.C2 => "C2",

@@ -63,9 +63,9 @@ namespace NORNEZO.Form
 
             nastawyControl1.ApplyParameterAccess(
                 Class.Static.CurrentAccessMode,
-                initialEditable: true,
-                areParameterListUIsupported: false,
-                shouldCategorizeParameters: NORNEZO.Interface.PropertiesInterface.GetShouldCategorizeParameters());
+                fullModeEditingEnabled: true,
+                showWriteSelection: false,
+                useCategorizedLayout: NORNEZO.Interface.PropertiesInterface.GetShouldCategorizeParameters());
 
             save_btn.IsEnabled = action == ACTION.ADD
                 ? isSetEditor
@@ -316,7 +316,7 @@ namespace NORNEZO.Form
 
         private void PostSwitchViewShow()
         {
-            nastawyControl1.ApplySensorOffsetDecimalModes();
+            nastawyControl1.ApplySensorOffsetDecimalModes(null);
             nastawyControl1.SetDefaultValues();
             nastaw_grid.Children.Add(nastawyControl1);
             SetAuthView();

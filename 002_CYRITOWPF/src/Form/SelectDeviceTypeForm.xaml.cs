@@ -165,7 +165,9 @@ namespace NORNEZO.Form
                 : SerialPortSelectionPolicy.Decide(
                     new PortDiscoverySnapshot(_observedPorts, true),
                     selectedPort?.PortName,
-                    isReconnect: false).Port;
+                    selectedManually: false,
+                    automaticSelection: true,
+                    isCurrentDiscoveryRequest: false).Port;
 
             if (_suggestedPort is null)
             {

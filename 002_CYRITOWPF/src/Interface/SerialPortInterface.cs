@@ -707,8 +707,8 @@ namespace NORNEZO.Interface
         public string GetPreferedPort()
         {
             var members = UsbPortDiscovery.Scan();
-            var decision = SerialPortSelectionPolicy.Decide(members, preferredPortName: null,
-                scanOnly: false, allowFallback: true, hasPendingAmbiguousWrite: false);
+            var decision = SerialPortSelectionPolicy.Decide(members, selectedPort: null,
+                selectedManually: false, automaticSelection: true, isCurrentDiscoveryRequest: false);
             return decision.Port?.PortName;
         }
 

@@ -38,6 +38,15 @@ namespace NORNEZO.Localization
         public static string Format(string key, params object?[] arguments) =>
             string.Format(CultureInfo.CurrentUICulture, GetString(key), arguments);
 
+        // Puts every string of the current UI language into resources (the XAML reads them as {DynamicResource Key});
+        // the neutral (Polish) strings come first, so a key missing from the language is still shown.
+        public static void CopyStringsTo(System.Collections.IDictionary resources)
+        {
+            foreach (var culture in new[] { CultureInfo.InvariantCulture, CultureInfo.CurrentUICulture })
+            foreach (System.Collections.DictionaryEntry entry in ResourceManager.GetResourceSet(culture, true, true)!)
+                resources[entry.Key] = entry.Value;
+        }
+
         private static void ApplyCulture(SupportedLanguage language)
         {
             var culture = CultureInfo.GetCultureInfo(language.CultureName);

@@ -186,7 +186,7 @@ internal sealed class RecorderHoverController : IDisposable
                         values.Select(v => v.ToString(
                             "0.##",
                             CultureInfo.CurrentUICulture) +
-                            (trace.Kind == RecorderTraceKind.Temperature ? " °C" : "")));
+                            (trace.Kind == RecorderChannelKind.Temperature ? " °C" : "")));
                 rows.Add(new(trace.Name + ": " + text, trace.Color));
             }
             Rect viewport = new(

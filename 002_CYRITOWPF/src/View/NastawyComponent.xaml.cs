@@ -659,8 +659,8 @@ namespace NORNEZO.View
 
                 // During a read only note what the device reported
                 if (_parameterReadModel != null &&
-                    (verification.Status == DeviceSelectionStatus.Compatible ||
-                    verification.Status == DeviceSelectionStatus.RequiresConfirmation))
+                    (verification.Status == DeviceSelectionStatus.Match ||
+                    verification.Status == DeviceSelectionStatus.Mismatch))
                 {
                     _readDetectedName = verification.DeviceName;
                 }
@@ -711,7 +711,7 @@ namespace NORNEZO.View
         {
             var firmware = await ReadSensorOffsetFirmwareAsync(nastawyControl1);
             if (firmware is uint revision)
-                nastawyControl1.ApplySensorOffsetFirmwareRevision(revision);
+                nastawyControl1.ApplySensorOffsetFirmwareRevision(revision, preserveValues: true);
             
             nastawyControl1.ValidateForUpload();
             // Wait for the port to be free.
@@ -983,7 +983,7 @@ namespace NORNEZO.View
             if (!PopFrameStackToSend())
             {
                 string message = SerialPortInterface.ReceiverCodeToMessage(code);
-                requestFrame.ReqFlags = REQ.RequestFlags.Idle;
+                requestFrame.ReqFlags = (REQ.RequestFlags)0;
                 FinishDataExchange(true, message, Conf);
                 OnTestPositive();
             }
@@ -998,8 +998,8 @@ namespace NORNEZO.View
             string message;
             ResponseType expectedResponse =
                 request.ReqType == RequestType.REQ_SET_PARAM_CFG_NEW
-                    ? ResponseType.RES_SET_PARAM_CFG_NEW
-                    : ResponseType.RESPONSE;
+                    ? ResponseType.RE_REQ_SET_PARAM_CFG_NEW
+                    : ResponseType.RE_REQ_SET_PARAM_CFG;
             if (code == SerialPortInterface.RECEIVER_CODE.SENT_WITHOUT_RESPONSE &&
                 request.DoesNotRequireResponse())
             {
@@ -1508,7 +1508,7 @@ namespace NORNEZO.View
                         return;
                     }
 
-                    if (selectionForm.SelectedMode == SelectDeviceTypeForm.DeviceSelectionMode.Specific)
+                    if (selectionForm.SelectedMode == SelectDeviceTypeForm.LoadMode.MainWindow)
                     {
                         ShouldShowManageNastawForm = false;
                         ShouldUpdateMainNastawControl = true;
@@ -1631,7 +1631,7 @@ namespace NORNEZO.View
                 {
                     nc.ApplySensorOffsetFirmwareRevision(
                         revision,
-                        notifyDeviceValues: false);
+                        preserveValues: false);
                 }
             }
             catch (Exception ex)

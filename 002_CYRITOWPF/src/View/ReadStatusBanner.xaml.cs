@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using NORNEZO.Class;
-using NORNEZO.Class.Static.Palette;
+using static NORNEZO.Class.Static.Palette;
 
 namespace NORNEZO.View
 {

@@ -1,8 +1,9 @@
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System;
-using NORNEZO.Class.Static.Palette;
+using static NORNEZO.Class.Static.Palette;
 
 namespace NORNEZO.View
 {

@@ -1,8 +1,8 @@
 using NORNEZO.Recorder;
 using NORNEZO.Class;
 using NORNEZO.Class.Extension;
-using NORNEZO.Class.JSONConverter;
-using NORNEZO.Class.Static;
+using static NORNEZO.Class.JSONConverter;
+using static NORNEZO.Class.Static;
 using NORNEZO.Communication;
 using NORNEZO.Communication.Results;
 using NORNEZO.Form;

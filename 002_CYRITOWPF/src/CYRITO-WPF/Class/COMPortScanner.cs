@@ -14,8 +14,8 @@ public class COMPortScanner : IDisposable
     public string GetPreferedPort()
     {
         return SerialPortSelectionPolicy.Decide(
-            UsbPortDiscovery.Scan(), manualSelection: null,
-            autoConnectEnabled: false, includeDeviceFingerprints: true).Port?.PortName;
+            UsbPortDiscovery.Scan(), selectedPort: null, selectedManually: false,
+            automaticSelection: true, isCurrentDiscoveryRequest: false).Port?.PortName;
     }
 
     internal System.Action<PortDiscoverySnapshot>? SnapshotReceived { get; set; }

@@ -1,5 +1,5 @@
 using NORNEZO.Class;
-using NORNEZO.Class.JSONConverter;
+using static NORNEZO.Class.JSONConverter;
 using NORNEZO.Communication;
 using NORNEZO.Communication.Results;
 using NORNEZO.Interface;

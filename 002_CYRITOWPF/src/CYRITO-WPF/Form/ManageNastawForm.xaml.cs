@@ -1,7 +1,7 @@
 using NORNEZO.Authorization;
 using NORNEZO.Class;
 using static NORNEZO.Class.JSONConverter;
-using NORNEZO.Class.Static;
+using static NORNEZO.Class.Static;
 using NORNEZO.Interface;
 using NORNEZO.Localization;
 using System;

@@ -103,7 +103,7 @@ if(ViewModel.Dataset is null||ViewModel.Timeline is null)return;
 Hover.BeginUpdate(ViewModel.Dataset,ViewModel.Timeline);
 var current=Plots.FirstOrDefault(c=>c.IsVisible)?.Plot.Axes.GetLimits();
 foreach(var p in Plots){p.Plot.Axes.UnlinkAll();p.Plot.Clear();}
-var kinds=new[]{RecorderChannelKind.Temperature,RecorderChannelKind.DigitalIO,RecorderChannelKind.State};
+var kinds=new[]{RecorderChannelKind.Temperature,RecorderChannelKind.Digital,RecorderChannelKind.State};
 for(int lane=0;lane<Plots.Length;lane++){
 var control=Plots[lane];var plot=control.Plot;var channels=ViewModel.Selected(kinds[lane]);
 double spacing=kinds[lane]==RecorderChannelKind.State?4:2;var labels=new ScottPlot.TickGenerators.NumericManual();var hoverTraces=new List<RecorderHoverTrace>();
@@ -150,7 +150,7 @@ var limits=control.Plot.Axes.GetLimits();var ranges=ViewModel.Selected(RecorderC
 if(ranges.Length==0)return;double min=ranges.Min(s=>s.Minimum.Value),max=ranges.Max(s=>s.Maximum.Value),padding=Math.Max((max-min)*.08,.5);
 control.Plot.Axes.SetLimitsY(min-padding,max+padding);}
 else{
-bool state=control==StatePlot;var kind=state?RecorderChannelKind.State:RecorderChannelKind.DigitalIO;
+bool state=control==StatePlot;var kind=state?RecorderChannelKind.State:RecorderChannelKind.Digital;
 FitLaneY(control,ViewModel.Selected(kind).Length,state?4:2);
 }
 RefreshPlots();}

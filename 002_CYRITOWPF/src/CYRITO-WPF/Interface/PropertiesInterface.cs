@@ -1,6 +1,6 @@
 using NORNEZO.Authorization;
 using NORNEZO.Class;
-using NORNEZO.Class.Static;
+using static NORNEZO.Class.Static;
 using NORNEZO.Localization;
 using NORNEZO.Properties;
 using NORNEZO.Storage;

@@ -52,6 +52,10 @@ namespace NORNEZO.Class
             {
                 return new PortDiscoverySnapshot(names.Values.ToArray(), false);
             }
+            catch (PlatformNotSupportedException)
+            {
+                return new PortDiscoverySnapshot(names.Values.ToArray(), false);
+            }
         }
 
         internal static PortDescription Describe(string port, string name, string identity, IEnumerable<string> hardwareIds)

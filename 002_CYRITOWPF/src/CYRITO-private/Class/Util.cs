@@ -2,7 +2,7 @@ using NORNEZO.Interface;
 using System.IO;
 using System.IO.Ports;
 using System.Text;
-using static NORNEZO.JSONConverter.NastawConf;
+using static NORNEZO.Class.JSONConverter.NastawConf;
 
 namespace NORNEZO.Class
 {

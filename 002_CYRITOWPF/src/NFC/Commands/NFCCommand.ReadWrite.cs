@@ -1,4 +1,5 @@
 using NORNEZO.NFC.Enums;
+using NORNEZO.NFC.Protocol;
 
 namespace NORNEZO.NFC.Commands
 {

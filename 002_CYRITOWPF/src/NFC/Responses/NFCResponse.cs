@@ -1,5 +1,7 @@
 using NORNEZO.Localization;
 using NORNEZO.NFC.Enums;
+using NORNEZO.NFC.Protocol;
+using System.IO;
 
 namespace NORNEZO.NFC.Responses
 {

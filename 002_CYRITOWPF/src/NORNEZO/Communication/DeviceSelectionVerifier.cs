@@ -79,7 +79,7 @@ internal static class DeviceSelectionVerifier
         var match = Regex.Match(normalized, @"^MSTX(?:V[0-9]+X?)?(BASIC|LITE|PRO|MARTA)?$", RegexOptions.CultureInvariant);
         if (match.Success)
         {
-            model = match.Groups[1].Value == "MARTA" ? EDeviceType.MST_MARTA : EDeviceType.MST;
+            model = match.Groups[1].Value == "MARTA" ? EDeviceType.MSTX_MARTA : EDeviceType.MSTX;
             return true;
         }
 

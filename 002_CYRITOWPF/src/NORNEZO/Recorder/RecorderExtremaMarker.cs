@@ -25,7 +25,7 @@ public sealed class RecorderExtremaOverlay : IPlottable
         Legend legend = rp.Plot.Legend;
         if (legend.IsVisible && legend.Alignment == Alignment.UpperRight)
         {
-            PixelSize size = legend.GetLayout(rp.DataRect.Size).LegendRect.Size;
+            PixelSize size = legend.GetLayout(rp.DataRect.Size, rp.Paint).LegendRect.Size;
             if (size.Width > 0 && size.Height > 0)
             {
                 occupied.Add(new SKRect(
@@ -69,7 +69,7 @@ public sealed class RecorderExtremaOverlay : IPlottable
                 PixelPadding = new PixelPadding(4),
                 Alignment = Alignment.UpperLeft
             };
-            PixelSize labelSize = label.Measure().Size;
+            PixelSize labelSize = label.Measure(rp.Paint).Size;
             float labelWidth = labelSize.Width + 8;
             float labelHeight = labelSize.Height + 8;
             List<SKRect> candidates = [];
@@ -102,7 +102,7 @@ public sealed class RecorderExtremaOverlay : IPlottable
             rp.Canvas.DrawLine(pixel.X, pixel.Y,
                 Math.Clamp(pixel.X, place.Left, place.Right),
                 Math.Clamp(pixel.Y, place.Top, place.Bottom), paint);
-            label.Render(rp.Canvas, new Pixel(place.Left + 4, place.Top + 4), paint: paint, applyRotation: true);
+            label.Render(rp.Canvas, new Pixel(place.Left + 4, place.Top + 4), rp.Paint);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace NORNEZO.Communication
                     ("receiver", code.ToString()),
                     ("response", responseFrame?.ResType.ToString()),
                     ("reason", responseFrame?.ResType == ResponseType.ERROR_FRAME
-                        ? new Response.ERROR_FRAME(responseFrame.Data).GetMessage()
+                        ? new Class.Ver5x.Response.ERROR_FRAME(responseFrame.Data).GetMessage()
                         : code != SerialPortInterface.RECEIVER_CODE.SUCCESS
                             ? SerialPortInterface.ReceiverCodeToMessage(code)
                             : LocalizationService.GetString("Communication_UnexpectedResponse")),
@@ -62,7 +62,7 @@ namespace NORNEZO.Communication
                     // Sytuacja, kiedy wysłana ramka została wykryta jako błędna
                     if (!AttemptResend(requestFrame))
                     {
-                        Response.ERROR_FRAME error_content = new(responseFrame.Data);
+                        Class.Ver5x.Response.ERROR_FRAME error_content = new(responseFrame.Data);
                         Message = LocalizationService.Format("Communication_DeviceResponseFormat", error_content.GetMessage());
                         Finish(false);
                         return;
@@ -131,7 +131,7 @@ namespace NORNEZO.Communication
 
             if (_frameStack.TryDequeue(out var frame))
             {
-                _spi.SendData_MST(frame, SerialPortResponseCallback, MaxLifeTime_ms: 500);
+                _spi.SendData_MST(frame, SerialPortResponseCallback, timeout: 500);
                 return true;
             }
             return false;

@@ -30,7 +30,7 @@ namespace NORNEZO.View.NastawyControls
             AddNumericControl(b5_numeric);
             AddNumericControl(b6_numeric);
             AddNumericControl(b7_numeric);
-            AddNumericControl(b8_numeric, last:true);   
+            AddNumericControl(b8_numeric);   
 
         }
 

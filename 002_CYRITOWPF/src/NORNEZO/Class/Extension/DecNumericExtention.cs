@@ -87,7 +87,7 @@ namespace NORNEZO.Class.Extension
         }
 
 
-        public static void SetServiceParameter(DependencyObject element, bool value) { element.SetValue(ServiceParameterProperty, value); }
+        public static void SetServiceParameter(this DependencyObject element, bool value) { element.SetValue(ServiceParameterProperty, value); }
         public static bool GetServiceParameter(DependencyObject element) { return (bool)element.GetValue(ServiceParameterProperty); }
         public static bool IsServiceParameter(this DecimalUpDown decimalUpDown)
         {
@@ -95,7 +95,7 @@ namespace NORNEZO.Class.Extension
             return GetServiceParameter(decimalUpDown);
         }
 
-        public static void SetIsChecked(DependencyObject element, bool value) { element.SetValue(IsCheckedProperty, value); }
+        public static void SetIsChecked(this DependencyObject element, bool value) { element.SetValue(IsCheckedProperty, value); }
         public static bool GetIsChecked(DependencyObject element) { return (bool)element.GetValue(IsCheckedProperty); }
         public static bool IsChecked(this DecimalUpDown decimalUpDown)
         {
@@ -109,7 +109,7 @@ namespace NORNEZO.Class.Extension
                 element.InvalidateVisual();
         }
 
-        public static void SetIsCheckBoxVisible(DependencyObject element, bool value) { element.SetValue(IsCheckBoxVisibleProperty, value); }
+        public static void SetIsCheckBoxVisible(this DependencyObject element, bool value) { element.SetValue(IsCheckBoxVisibleProperty, value); }
         public static bool GetIsCheckBoxVisible(DependencyObject element) { return (bool)element.GetValue(IsCheckBoxVisibleProperty); }
         public static bool IsCheckBoxVisible(this DecimalUpDown decimalUpDown)
         {

@@ -63,7 +63,7 @@ namespace NORNEZO.View.NastawyControls
             try
             {
                 SleepUI();
-                SendServiceCommand(numericControl, value, sender, e);
+                await SendServiceCommand(numericControl, value, sender, e);
 
                 await Task.Delay(sleepTimeMs);
             }
@@ -74,7 +74,7 @@ namespace NORNEZO.View.NastawyControls
             }
         }
 
-        private void SendServiceCommand(Xceed.Wpf.Toolkit.DecimalUpDown numericControl, decimal value, object sender, EventArgs e)
+        private async Task SendServiceCommand(Xceed.Wpf.Toolkit.DecimalUpDown numericControl, decimal value, object sender, EventArgs e)
         {
             NastawyComponentRef.SleepUI();
             var tempList = DecNumericList;
@@ -84,7 +84,8 @@ namespace NORNEZO.View.NastawyControls
             var numericControl2 = DecNumericList.First();
 
             numericControl2.Value = value;
-            NastawyComponentRef.upload_btn_Click(sender, e);
+            // Restore the list only after the write has finished: the upload reads it after awaiting the port.
+            await NastawyComponentRef.RunDataExchangeAsync(NastawyComponentRef.UploadButtonFunctionAsync, System.Threading.CancellationToken.None);
             DecNumericList = tempList;
         }
 

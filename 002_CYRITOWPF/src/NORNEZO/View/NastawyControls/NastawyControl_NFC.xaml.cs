@@ -1,6 +1,6 @@
 using MaterialDesignThemes.Wpf;
 using NORNEZO.Class;
-using NORNEZO.Class.JSONConverter;
+using static NORNEZO.Class.JSONConverter;
 using NORNEZO.Class.Extension;
 using NORNEZO.NFC.Model;
 using NORNEZO.NFC.Schemas;

@@ -1,5 +1,3 @@
-using HidSharp.Reports;
-using MaterialDesignColors.Recommended;
 using CYRITO.Recorder;
 using NORNEZO.Authorization;
 using NORNEZO.Class;
@@ -7,7 +5,6 @@ using NORNEZO.Communication;
 using NORNEZO.Communication.Results;
 using NORNEZO.Interface;
 using NORNEZO.Localization;
-using NORNEZO.Components.Sidebar.SubMenu;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,8 +14,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using NORNEZO.Components.Authorization;
-using NORNEZO.Components.Notifications;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Management;
@@ -136,6 +131,9 @@ namespace NORNEZO.View.NastawyControls
             _serialPortInterface = spi;
             InitializeComponent();
             DataContext = this;
+            RecorderComboBox.ItemsSource = Enum.GetValues(typeof(RecorderState));
+            PowerStateComboBox.ItemsSource = Enum.GetValues(typeof(DevicePowerState));
+            DefrostForceComboBox.ItemsSource = Enum.GetValues(typeof(DEFROST_FORCE));
             DeviceType = Class.EDeviceType.MST;
             AddNumerics();
             SetDefaultValues();
@@ -360,14 +358,15 @@ namespace NORNEZO.View.NastawyControls
             };
         }
 
-        private void SendServiceCommand(DecimalUpDown numericControl, decimal value, object sender, EventArgs e)
+        private async Task SendServiceCommand(DecimalUpDown numericControl, decimal value, object sender, EventArgs e)
         {
             // Store old, replace with new. Without changing content of internals e.g. conversion class
             List<DecimalUpDown> oldList = DecNumericList;
             DecNumericList = new List<DecimalUpDown>();
             AddNumericControl(numericControl);
             DecNumericList.First().Value = value;
-            NastawyComponentRef.upload_btn_Click(sender, e);
+            // Restore the list only after the write has finished: the upload reads it after awaiting the port.
+            await NastawyComponentRef.RunDataExchangeAsync(NastawyComponentRef.UploadButtonFunctionAsync, CancellationToken.None);
             DecNumericList = oldList;
         }
 
@@ -383,7 +382,7 @@ namespace NORNEZO.View.NastawyControls
             try
             {
                 SleepUI();
-                SendServiceCommand(numericControl, value, sender, e);
+                await SendServiceCommand(numericControl, value, sender, e);
                 await Task.Delay(sleepTimeMs);
             }
             finally
@@ -595,7 +594,7 @@ namespace NORNEZO.View.NastawyControls
             if (!IsLoaded) return;
             if (sender is not ComboBox cb) return;
 
-            if (cb.SelectedItem is DevicePowerState state)
+            if (cb.SelectedItem is DevicePowerState state && state != PowerState)
             {
                 SleepUI();
                 await SetPowerState(state);
@@ -608,7 +607,7 @@ namespace NORNEZO.View.NastawyControls
             if (!IsLoaded) return;
             if (sender is not ComboBox cb) return;
 
-            if (cb.SelectedItem is RecorderState state)
+            if (cb.SelectedItem is RecorderState state && state != RecorderState)
             {
                 SleepUI();
                 await SetRecorderState(state);
@@ -621,7 +620,7 @@ namespace NORNEZO.View.NastawyControls
             if (!IsLoaded) return;
             if (sender is not ComboBox cb) return;
 
-            if (cb.SelectedItem is DEFROST_FORCE state)
+            if (cb.SelectedItem is DEFROST_FORCE state && state != DefrostForce)
             {
                 SleepUI();
                 await SetDefrostForceState(state);

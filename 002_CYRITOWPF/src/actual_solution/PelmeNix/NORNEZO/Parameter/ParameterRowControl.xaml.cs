@@ -2,7 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.ComponentModel;
 using NORNEZO.Class;
+using NORNEZO.Class.Extension;
 
 namespace NORNEZO.Parameter
 {
@@ -22,6 +24,8 @@ namespace NORNEZO.Parameter
             // Handlery wpinane TUTAJ, nie w XAML  eliminuje race condition ze ValueChanged.
             PARAM_ComboBox.SelectionChanged += PARAM_ComboBox_SelectionChanged;
             PARAM_DecimalUpDown.ValueChanged += PARAM_DecimalUpDown_ValueChanged;
+            DependencyPropertyDescriptor.FromProperty(DecNumericExtension.IsCheckedProperty, typeof(Xceed.Wpf.Toolkit.DecimalUpDown))
+                .AddValueChanged(PARAM_DecimalUpDown, PARAM_DecimalUpDown_IsCheckedChanged);
         }
 
         // ------------------------------------------------------------------ //
@@ -332,7 +336,19 @@ namespace NORNEZO.Parameter
         public bool IsChecked { get => (bool)GetValue(IsCheckedProperty); set => SetValue(IsCheckedProperty, value); }
         public static readonly DependencyProperty IsCheckedProperty =
             DependencyProperty.Register("IsChecked", typeof(bool),
-                typeof(ParameterRowControl), new PropertyMetadata(true));
+                typeof(ParameterRowControl), new PropertyMetadata(true, OnIsCheckedChanged));
+
+        // Writing reads DecNumericExtension.IsChecked of the row's numeric: keep both the same.
+        private static void OnIsCheckedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is ParameterRowControl c)
+                c.PARAM_DecimalUpDown.SetIsChecked((bool)e.NewValue);
+        }
+
+        private void PARAM_DecimalUpDown_IsCheckedChanged(object? sender, EventArgs e)
+        {
+            IsChecked = DecNumericExtension.GetIsChecked(PARAM_DecimalUpDown);
+        }
 
         public bool IsCheckBoxVisible
         {

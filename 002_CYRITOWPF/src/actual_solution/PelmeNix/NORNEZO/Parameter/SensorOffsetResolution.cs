@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System;
 using NORNEZO.Class;
-using NORNEZO.Class.JSONConverter;
+using static NORNEZO.Class.JSONConverter;
 namespace NORNEZO.Parameter;
 
 public static class SensorOffsetResolution

@@ -1,0 +1,3 @@
+namespace NORNEZO.Class;
+
+public sealed record PortSelectionDecision(COMPortScanner.PortDescription? Port, PortSelectionReason Reason);

@@ -1,0 +1,11 @@
+namespace NORNEZO.View
+{
+    /// <summary>
+    /// Data exchange a parameter view takes part in.
+    /// </summary>
+    public enum OperationDataFlow
+    {
+        IDLE,
+        UPLOAD
+    }
+}

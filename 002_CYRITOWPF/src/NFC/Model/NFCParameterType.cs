@@ -1,0 +1,8 @@
+namespace NORNEZO.NFC.Model
+{
+    public enum NFCParameterType
+    {
+        Unsigned,
+        Signed,
+    }
+}
