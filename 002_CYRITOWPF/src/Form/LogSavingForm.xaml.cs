@@ -126,7 +126,7 @@ namespace NORNEZO.Form
                 return (new DeviceLogReadResult(false, LocalizationService.GetString("Communication_DeviceNameReadFailed"), false), "FAILED");
             }
             string deviceName = name.Message ?? "";
-            if (LogDeviceType(deviceName) is not EDeviceType deviceType)
+            if (!DeviceSelectionVerifier.TryGetDeviceType(deviceName, out EDeviceType deviceType))
             {
                 diagnostics.Error("DEVICE_UNKNOWN", "Nierozpoznany sterownik.", ("device", deviceName));
                 return (new DeviceLogReadResult(false, LocalizationService.Format("LogSaving_UnknownDeviceFormat", deviceName), false), "FAILED");
@@ -149,20 +149,6 @@ namespace NORNEZO.Form
                 : token.IsCancellationRequested ? "CANCELLED"
                 : "FAILED";
             return (result, outcome);
-        }
-
-        /// <summary>
-        /// Model for the log layout. The name lookup gives the MST family for MSTX names,
-        /// but an MSTX log has the DI2 column, so MSTX names are kept as MSTX here.
-        /// </summary>
-        private static EDeviceType? LogDeviceType(string deviceName)
-        {
-            if (!DeviceSelectionVerifier.TryGetDeviceType(deviceName, out EDeviceType type))
-                return null;
-            string normalized = new string(deviceName.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
-            if (normalized.StartsWith("MSTX", StringComparison.Ordinal))
-                return type == EDeviceType.MST_MARTA ? EDeviceType.MSTX_MARTA : EDeviceType.MSTX;
-            return type;
         }
 
         private static string DefaultFileName(string deviceName)
