@@ -13,6 +13,11 @@ public class RecorderTests
     private static RecorderViewModel NewViewModel() =>
         new(new RecorderDiagnosticLog(Path.GetTempPath, append: (_, _) => Task.CompletedTask));
 
+    private sealed class InlineContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => d(state);
+    }
+
     private static string TempPath() => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
 
     private static async Task<RecorderViewModel> Load(string csv)
@@ -22,7 +27,12 @@ public class RecorderTests
         try
         {
             var viewModel = NewViewModel();
-            await viewModel.LoadAsync(path);
+            // As under the WPF dispatcher, progress reports run in order before the load's continuation.
+            await Task.Run(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new InlineContext());
+                return viewModel.LoadAsync(path);
+            });
             return viewModel;
         }
         finally
