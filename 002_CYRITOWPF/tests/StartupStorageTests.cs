@@ -36,6 +36,7 @@ public class StartupStorageTests : IDisposable
         Settings.Default.Save();
 
         Assert.Equal(7, new Settings().TestedCount);
+        Assert.Equal("save", new Settings().BackupFolder);
         Assert.True(File.Exists(UserDataStore.Current.ResolvePath("user.config")));
     }
 

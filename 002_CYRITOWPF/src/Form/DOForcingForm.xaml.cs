@@ -127,6 +127,7 @@ namespace NORNEZO.Form
             }
             catch (Exception e)
             {
+                IsAutoRefreshEnabled = false;
                 MessageBox.Show(
                     LocalizationService.Format("Output_ReadErrorFormat", e.Message),
                     LocalizationService.GetString("Common_Error"),

@@ -531,7 +531,7 @@ namespace NORNEZO
             };
             if (nastawWindow.ShowDialog() == true)
             {
-                var uploadButtonWasEnabled = nastawyComponent2.upload_btn.IsEnabled;
+                var uploadButtonWasEnabled = nastawyComponent2.upload_btn.IsEnabled || !nastawyComponent2.IsDataExchangeInProgress;
                 NastawConf nastRes = nastawWindow.Nastaw;
                 nastawyComponent2.PopulateComponent(nastRes);
                 nastawyComponent2.upload_btn.IsEnabled = uploadButtonWasEnabled;

@@ -155,7 +155,8 @@ public static class JSONConverter
             REJESTRATOR = 1
         }
 
-        public string nameNastaw = "";
+        /// <summary>A property, as the set list shows it through DisplayMemberPath.</summary>
+        public string nameNastaw { get; set; } = "";
         public EDeviceType deviceType;
         public DeviceFeature deviceFeature = DeviceFeature.NONE;
         public Dictionary<string, decimal> dataNastaw = new();
@@ -172,7 +173,8 @@ public static class JSONConverter
 
         /// <summary>
         /// A set made from the parameter controls: each control's code (<see cref="DecNumericExtension.GetVariableCode"/>)
-        /// with its value; controls without a value are left out. The sensor-offset modes follow the controls' format.
+        /// with its value (0 for a control without a value, so that every control is in the set and loading it back
+        /// fills every control). The sensor-offset modes follow the controls' format.
         /// </summary>
         public NastawConf(string name, IEnumerable<DecimalUpDown> numerics, EDeviceType deviceType, DeviceFeature deviceFeature)
         {
@@ -185,8 +187,7 @@ public static class JSONConverter
             foreach (var numeric in numerics)
             {
                 string code = numeric.GetVariableCode();
-                if (numeric.Value is decimal value)
-                    dataNastaw[code] = value;
+                dataNastaw[code] = numeric.Value ?? 0m;
                 if (numeric.FormatString == DecNumericExtension.FormatString.FLOAT)
                     decimalOffsets.Add(code);
             }

@@ -93,6 +93,8 @@ namespace NORNEZO.Class
         {
             Util.EnsureFileDirExists(PropertiesInterface.GetNastawConfFile());
             Util.EnsureDirectoryExists(PropertiesInterface.GetBackupFolder());
+            Util.EnsureDirectoryExists(PropertiesInterface.GetLogFolder());
+            Util.EnsureDirectoryExists(PropertiesInterface.GetRecorderLogFolder());
         }
 
 

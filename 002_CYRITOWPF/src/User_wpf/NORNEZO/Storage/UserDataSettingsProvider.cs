@@ -43,6 +43,8 @@ public sealed class UserDataSettingsProvider : SettingsProvider
         XElement group = Group(document, context);
         foreach (SettingsPropertyValue value in collection)
         {
+            // Only values set since loading; an untouched one would be stored empty and lose its default.
+            if (!value.IsDirty) continue;
             Setting(group, value.Name)?.Remove();
             group.Add(new XElement("setting", new XAttribute("name", value.Name),
                 new XAttribute("serializeAs", value.Property.SerializeAs),
