@@ -1,26 +1,13 @@
 using NORNEZO.Class;
 using NORNEZO.Properties;
-using NORNEZO.Storage;
 using Xunit;
 using static NORNEZO.Class.JSONConverter;
 
 namespace CYRITO.Tests;
 
 [Collection("UserDataStore")]
-public class OperationLogTests : IDisposable
+public class OperationLogTests : UserDataFolder
 {
-    readonly string _root = Directory.CreateTempSubdirectory("cyrito-log-").FullName;
-    readonly UserDataStore _previous = UserDataStore.Current;
-
-    public OperationLogTests() => UserDataStore.Current = new UserDataStore(Path.Combine(_root, "data"));
-
-    public void Dispose()
-    {
-        UserDataStore.Current = _previous;
-        Settings.Default.Reload();
-        Directory.Delete(_root, true);
-    }
-
     static Logger.Data ReadResult()
     {
         KeyValuePair<string, decimal?>[] values = [new("LC", 1m), new("A1", -0.5m), new("tn", null)];
@@ -30,12 +17,12 @@ public class OperationLogTests : IDisposable
     [Fact]
     public async Task AReadResultIsAppendedToTheDailyLogFile()
     {
-        Settings.Default.LogFolder = Path.Combine(_root, "log");
+        Settings.Default.LogFolder = Path.Combine(Root, "log");
 
         var result = await Logger.LogDataAsync(ReadResult());
 
         Assert.True(result.Saved);
-        var lines = File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(_root, "log"))));
+        var lines = File.ReadAllLines(Assert.Single(Directory.GetFiles(Path.Combine(Root, "log"))));
         Assert.EndsWith("] OK | MSTX | Read", lines[0]);
         Assert.Equal(["Read completed", "LC = 1", "A1 = -0.5", "tn = -", ""], lines[1..]);
     }
@@ -43,7 +30,7 @@ public class OperationLogTests : IDisposable
     [Fact]
     public async Task ALogFolderThatCannotBeMadeGivesNotSaved()
     {
-        string blocker = Path.Combine(_root, "file");
+        string blocker = Path.Combine(Root, "file");
         File.WriteAllText(blocker, "");
         Settings.Default.LogFolder = Path.Combine(blocker, "log");
 

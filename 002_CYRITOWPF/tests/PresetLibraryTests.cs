@@ -1,31 +1,20 @@
 using NORNEZO.Class;
 using NORNEZO.Properties;
-using NORNEZO.Storage;
 using Xunit;
 using static NORNEZO.Class.JSONConverter;
 
 namespace CYRITO.Tests;
 
 [Collection("UserDataStore")]
-public class PresetLibraryTests : IDisposable
+public class PresetLibraryTests : UserDataFolder
 {
-    readonly string _root = Directory.CreateTempSubdirectory("cyrito-presets-").FullName;
-    readonly UserDataStore _previous = UserDataStore.Current;
     readonly string _file;
     readonly string _backups;
 
     public PresetLibraryTests()
     {
-        UserDataStore.Current = new UserDataStore(Path.Combine(_root, "data"));
-        _file = Settings.Default.NastawConfFile = Path.Combine(_root, "library", "retain.json");
-        _backups = Settings.Default.BackupFolder = Path.Combine(_root, "save");
-    }
-
-    public void Dispose()
-    {
-        UserDataStore.Current = _previous;
-        Settings.Default.Reload();
-        Directory.Delete(_root, true);
+        _file = Settings.Default.NastawConfFile = Path.Combine(Root, "library", "retain.json");
+        _backups = Settings.Default.BackupFolder = Path.Combine(Root, "save");
     }
 
     static NastawConf Set(string name, params (string Code, decimal Value)[] values) => new()

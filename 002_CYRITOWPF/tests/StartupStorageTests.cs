@@ -5,23 +5,9 @@ using Xunit;
 
 namespace CYRITO.Tests;
 
-/// <summary>Tests that point <see cref="UserDataStore.Current"/> at a temporary folder share this collection.</summary>
 [Collection("UserDataStore")]
-public class StartupStorageTests : IDisposable
+public class StartupStorageTests : UserDataFolder
 {
-    readonly string _root = Directory.CreateTempSubdirectory("cyrito-storage-").FullName;
-    readonly UserDataStore _previous = UserDataStore.Current;
-
-    public StartupStorageTests() => UserDataStore.Current = new UserDataStore(Path.Combine(_root, "data"));
-
-    public void Dispose()
-    {
-        UserDataStore.Current = _previous;
-        Settings.Default.Reload();
-        LocalizationSettings.Default.Reload();
-        Directory.Delete(_root, true);
-    }
-
     static string Write(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -52,11 +38,11 @@ public class StartupStorageTests : IDisposable
     [Fact]
     public void MigrationTakesOverLegacySettingsAndReportsAConflict()
     {
-        string legacy = Write(Path.Combine(_root, "legacy", "1.0.0.0", "user.config"),
+        string legacy = Write(Path.Combine(Root, "legacy", "1.0.0.0", "user.config"),
             "<configuration><userSettings><NORNEZO.Properties.Settings><setting name=\"TestedCount\" serializeAs=\"String\">" +
             "<value>12</value></setting></NORNEZO.Properties.Settings></userSettings></configuration>");
-        string program = Write(Path.Combine(_root, "program", "retain.json"), "[1]");
-        string working = Write(Path.Combine(_root, "working", "retain.json"), "[2]");
+        string program = Write(Path.Combine(Root, "program", "retain.json"), "[1]");
+        string working = Write(Path.Combine(Root, "working", "retain.json"), "[2]");
         var store = UserDataStore.Current;
 
         var notices = UserDataMigration.Initialize(store, Path.GetDirectoryName(program)!,

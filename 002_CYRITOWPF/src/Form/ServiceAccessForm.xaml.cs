@@ -6,7 +6,6 @@ using NORNEZO.View.NastawyControls;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media.Animation;
-using static NORNEZO.Parameter.NastawyVariables;
 namespace NORNEZO.Form;
 
 public partial class ServiceAccessForm : Window

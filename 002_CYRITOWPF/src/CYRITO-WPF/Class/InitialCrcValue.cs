@@ -1,12 +1,10 @@
 namespace NORNEZO.Class
 {
     /// <summary>
-    /// Start value of <see cref="Crc16Ccitt"/>: the usual CRC-16/CCITT presets.
+    /// Start value of <see cref="Crc16Ccitt"/>, taken as its 16-bit number. Nothing names a value
+    /// (the serial frames use <c>Ver5x.CRC</c>, which starts at 0xFFFF).
     /// </summary>
-    public enum InitialCrcValue
+    public enum InitialCrcValue : ushort
     {
-        Zeros = 0x0000,
-        NonZero1 = 0xFFFF,
-        NonZero2 = 0x1D0F
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using NORNEZO.Class;
 
 namespace NORNEZO.Authorization;
@@ -20,20 +21,8 @@ internal static class ParameterAccessProfileRegistry
         => _profiles.TryGetValue(deviceType, out profile);
 
     /// <summary>
-    /// Replaces all profiles. An empty sequence clears them. Two profiles for one device type are refused.
+    /// Replaces all profiles. An empty sequence clears them; two profiles for one device type are refused.
     /// </summary>
     public static void Configure(IEnumerable<ParameterAccessProfile> profiles)
-    {
-        ArgumentNullException.ThrowIfNull(profiles);
-
-        var byDeviceType = new Dictionary<EDeviceType, ParameterAccessProfile>();
-        foreach (var profile in profiles)
-        {
-            ArgumentNullException.ThrowIfNull(profile, nameof(profiles));
-            if (!byDeviceType.TryAdd(profile.DeviceType, profile))
-                throw new ArgumentException($"Duplicate parameter access profile for {profile.DeviceType}.", nameof(profiles));
-        }
-
-        _profiles = byDeviceType;
-    }
+        => _profiles = profiles.ToDictionary(profile => profile.DeviceType);
 }

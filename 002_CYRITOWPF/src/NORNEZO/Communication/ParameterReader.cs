@@ -15,7 +15,6 @@ namespace NORNEZO.Communication;
 /// </summary>
 internal class ParameterReader : ConnectionHandler
 {
-    private readonly string _code;
     private readonly bool _debugMode;
     private int? _value;
 
@@ -37,7 +36,6 @@ internal class ParameterReader : ConnectionHandler
 
     private ParameterReader(SerialPortInterface spi, string code, bool debugMode) : base(spi)
     {
-        _code = code;
         _debugMode = debugMode;
         _expectedResponse = code.Length == 3 ? ResponseType.RE_REQ_GET_PARAM_CFG_NEW : ResponseType.RE_REQ_GET_PARAM_CFG;
         _expectedResponseLength = sizeof(int);
@@ -49,30 +47,14 @@ internal class ParameterReader : ConnectionHandler
         try
         {
             var reader = new ParameterReader(spi, code, debugMode) { OperationCancellation = cancellationToken };
-            if (await reader.ReadParameter())
+            REQ request = code.Length == 3 ? new REQ_GET_PARAM_CFG_NEW(code) : new REQ_GET_PARAM_CFG(code);
+            if (await reader.ExchangeAsync(request, nameof(ParameterReader)))
                 return new ParameterResult(true, reader.Message, reader._value);
             throw new Exception(reader.Message ?? LocalizationService.GetString("Communication_ParameterReadFailed"));
         }
         catch (Exception ex)
         {
             return new ParameterResult(false, ex.Message ?? "", null);
-        }
-    }
-
-    private async Task<bool> ReadParameter()
-    {
-        await PortSynchronization.LockAsync(nameof(ParameterReader));
-        try
-        {
-            _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            REQ req = _code.Length == 3 ? new REQ_GET_PARAM_CFG_NEW(_code) : new REQ_GET_PARAM_CFG(_code);
-            _frameStack.AddLast(req);
-            PopFrameStackAndSendIt();
-            return await _tcs.Task.WaitAsync(OperationCancellation);
-        }
-        finally
-        {
-            PortSynchronization.TryUnlock(nameof(ParameterReader));
         }
     }
 }

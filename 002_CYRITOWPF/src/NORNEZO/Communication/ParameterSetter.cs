@@ -15,9 +15,6 @@ namespace NORNEZO.Communication;
 /// </summary>
 internal class ParameterSetter : ConnectionHandler
 {
-    private readonly string _code;
-    private readonly int _value;
-
     protected override bool OnExpectedResponse(REQ requestFrame, RE_REQ responseFrame)
     {
         if (responseFrame.Data.Length == _expectedResponseLength)
@@ -30,10 +27,8 @@ internal class ParameterSetter : ConnectionHandler
         return false;
     }
 
-    private ParameterSetter(SerialPortInterface spi, string code, int value) : base(spi)
+    private ParameterSetter(SerialPortInterface spi, string code) : base(spi)
     {
-        _code = code;
-        _value = value;
         _expectedResponse = code.Length == 3 ? ResponseType.RE_REQ_SET_PARAM_CFG_NEW : ResponseType.RE_REQ_SET_PARAM_CFG;
         _expectedResponseLength = 0;
     }
@@ -43,31 +38,15 @@ internal class ParameterSetter : ConnectionHandler
         DebugLogger.LogMethodEntry(nameof(SetParameter));
         try
         {
-            var setter = new ParameterSetter(spi, code, value) { OperationCancellation = cancellationToken };
-            if (await setter.WriteParameter())
+            var setter = new ParameterSetter(spi, code) { OperationCancellation = cancellationToken };
+            REQ request = code.Length == 3 ? new REQ_SET_PARAM_CFG_NEW(code, value) : new REQ_SET_PARAM_CFG(code, value);
+            if (await setter.ExchangeAsync(request, nameof(ParameterSetter)))
                 return new Result(true, setter.Message);
             throw new Exception(setter.Message);
         }
         catch (Exception ex)
         {
             return new Result(false, ex.Message ?? "");
-        }
-    }
-
-    private async Task<bool> WriteParameter()
-    {
-        await PortSynchronization.LockAsync(nameof(ParameterSetter));
-        try
-        {
-            _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            REQ req = _code.Length == 3 ? new REQ_SET_PARAM_CFG_NEW(_code, _value) : new REQ_SET_PARAM_CFG(_code, _value);
-            _frameStack.AddLast(req);
-            PopFrameStackAndSendIt();
-            return await _tcs.Task.WaitAsync(OperationCancellation);
-        }
-        finally
-        {
-            PortSynchronization.TryUnlock(nameof(ParameterSetter));
         }
     }
 }

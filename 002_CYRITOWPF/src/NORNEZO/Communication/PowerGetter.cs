@@ -44,34 +44,12 @@ internal class PowerGetter : ConnectionHandler
         try
         {
             var getter = new PowerGetter(spi);
-            var success = await getter.GetPowerInternal();
+            var success = await getter.ExchangeAsync(new REQ(RequestType.REQ_GET_POWER_STATE, []), nameof(PowerGetter));
             return new PowerResult(success, getter.Message, getter._powerState);
         }
         catch (Exception ex)
         {
             return new PowerResult(false, ex.Message ?? "", DevicePowerState.Off);
-        }
-    }
-
-    private async Task<bool> GetPowerInternal()
-    {
-        await PortSynchronization.LockAsync(nameof(GetPowerInternal));
-        try
-        {
-            _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var req = new REQ(RequestType.REQ_GET_POWER_STATE, []);
-            _frameStack.AddLast(req);
-            PopFrameStackAndSendIt();
-            return await _tcs.Task;
-        }
-        catch (Exception)
-        {
-            _tcs.TrySetResult(false);
-            return false;
-        }
-        finally
-        {
-            PortSynchronization.TryUnlock(nameof(GetPowerInternal));
         }
     }
 }

@@ -39,35 +39,13 @@ internal class PowerSetter : ConnectionHandler
         try
         {
             var setter = new PowerSetter(spi, state);
-            if (await setter.SetPowerStateInternal())
+            if (await setter.ExchangeAsync(new REQ(RequestType.REQ_SET_POWER_STATE, [(byte)setter._powerState]), nameof(PowerSetter)))
                 return new Result(true, setter.Message);
             throw new Exception(setter.Message);
         }
         catch (Exception ex)
         {
             return new Result(false, ex.Message ?? "");
-        }
-    }
-
-    private async Task<bool> SetPowerStateInternal()
-    {
-        await PortSynchronization.LockAsync(nameof(SetPowerStateInternal));
-        try
-        {
-            _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var req = new REQ(RequestType.REQ_SET_POWER_STATE, [(byte)_powerState]);
-            _frameStack.AddLast(req);
-            PopFrameStackAndSendIt();
-            return await _tcs.Task;
-        }
-        catch (Exception)
-        {
-            _tcs.TrySetResult(false);
-            return false;
-        }
-        finally
-        {
-            PortSynchronization.TryUnlock(nameof(SetPowerStateInternal));
         }
     }
 }

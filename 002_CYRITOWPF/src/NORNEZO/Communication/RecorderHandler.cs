@@ -49,7 +49,7 @@ internal class RecorderHandler : ConnectionHandler
         try
         {
             var handler = new RecorderHandler(spi, ResponseType.RE_REQ_SET_RECORDER_STATE, 0, state);
-            if (await handler.Exchange(new REQ(RequestType.REQ_SET_RECORDER_STATE, [(byte)state])))
+            if (await handler.ExchangeAsync(new REQ(RequestType.REQ_SET_RECORDER_STATE, [(byte)state]), nameof(RecorderHandler)))
                 return new Result(true, handler.Message);
             throw new Exception(handler.Message);
         }
@@ -65,33 +65,12 @@ internal class RecorderHandler : ConnectionHandler
         try
         {
             var handler = new RecorderHandler(spi, ResponseType.RE_REQ_GET_RECORDER_STATE, 1, RecorderState.Off);
-            var success = await handler.Exchange(new REQ(RequestType.REQ_GET_RECORDER_STATE, []));
+            var success = await handler.ExchangeAsync(new REQ(RequestType.REQ_GET_RECORDER_STATE, []), nameof(RecorderHandler));
             return new RecorderResult(success, handler.Message, handler._recorderState);
         }
         catch (Exception ex)
         {
             return new RecorderResult(false, ex.Message ?? "", RecorderState.Off);
-        }
-    }
-
-    private async Task<bool> Exchange(REQ req)
-    {
-        await PortSynchronization.LockAsync(nameof(RecorderHandler));
-        try
-        {
-            _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _frameStack.AddLast(req);
-            PopFrameStackAndSendIt();
-            return await _tcs.Task;
-        }
-        catch (Exception)
-        {
-            _tcs.TrySetResult(false);
-            return false;
-        }
-        finally
-        {
-            PortSynchronization.TryUnlock(nameof(RecorderHandler));
         }
     }
 }

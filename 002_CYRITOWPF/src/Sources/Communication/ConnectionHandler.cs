@@ -157,6 +157,23 @@ namespace NORNEZO.Communication
             }
         }
 
+        /// <summary>Sends <paramref name="request"/> under the port lock and waits for the exchange to finish.</summary>
+        protected async Task<bool> ExchangeAsync(REQ request, string owner)
+        {
+            await PortSynchronization.LockAsync(owner);
+            try
+            {
+                _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _frameStack.AddLast(request);
+                PopFrameStackAndSendIt();
+                return await _tcs.Task.WaitAsync(OperationCancellation);
+            }
+            finally
+            {
+                PortSynchronization.TryUnlock(owner);
+            }
+        }
+
         protected bool AttemptResend(REQ requestFrame)
         {
             if(!requestFrame.ExceededMaxRetryCount())
