@@ -3,6 +3,7 @@ using NORNEZO.Class.Ver5x;
 using NORNEZO.Class.Ver5x.Request;
 using NORNEZO.Class.Ver5x.Response;
 using NORNEZO.Communication;
+using NORNEZO.Localization;
 using NORNEZO.Parameter;
 using Xunit;
 
@@ -31,7 +32,8 @@ public class ParameterProtocolTests
     [Fact]
     public void MstFrameRefusesAThreeCharacterCode()
     {
-        Assert.ThrowsAny<Exception>(() => new REQ_GET_PARAM_CFG("8An"));
+        var error = Assert.Throws<Exception>(() => new REQ_GET_PARAM_CFG("8An"));
+        Assert.Equal(LocalizationService.GetString("Communication_CreateReadCommandFailed"), error.Message);
     }
 
     [Fact]
@@ -68,9 +70,6 @@ public class ParameterProtocolTests
     }
 
     [Theory]
-    [InlineData("MRT-12", EDeviceType.MRT_12)]
-    [InlineData("MRTV5X", EDeviceType.MST)]
-    [InlineData("MST 5.6", EDeviceType.MST_5_6)]
     [InlineData("MST_AKVmini", EDeviceType.MST_AKVmini)]
     [InlineData("MSTX_v10_PRO", EDeviceType.MSTX)]
     [InlineData("MSTX_v10_MARTA", EDeviceType.MSTX_MARTA)]

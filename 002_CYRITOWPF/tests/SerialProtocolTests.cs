@@ -123,6 +123,18 @@ public class SerialProtocolTests : IDisposable
     }
 
     [Fact]
+    public async Task DigitalOutputsStopAfterAnAnswerOfAnotherType()
+    {
+        var dos = new ObservableCollection<DigitalOutput> { new() { DO_Number = DO_Number.DO1 }, new() { DO_Number = DO_Number.DO2 } };
+        AnswerWith((_, _) => Frame(ResponseType.RE_REQ_GET_COUNTER, 0, 0, 0, 0));
+
+        Assert.False(await RunDOForcing("RetrieveDOs", _port, dos));
+        await Task.Delay(500); // a frame sent after the failure would reach the device by now
+
+        Assert.Single(Requests);
+    }
+
+    [Fact]
     public async Task DefrostIsOrderedAndReadBack()
     {
         byte order = 0;
@@ -138,6 +150,10 @@ public class SerialProtocolTests : IDisposable
 
         Assert.True(set.Success);
         Assert.Equal(DEFROST_FORCE.ActiveOrder, read.DefrostForceState);
+
+        order = 2;
+        DefrostResult failed = await DefrostForceGetter.GetDefrostForce(_port);
+        Assert.Equal((false, LocalizationService.GetString("Communication_DefrostStateUnknown")), (failed.Success, failed.Message));
     }
 
     [Fact]

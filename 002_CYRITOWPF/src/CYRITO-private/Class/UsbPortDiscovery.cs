@@ -52,10 +52,6 @@ namespace NORNEZO.Class
             {
                 return new PortDiscoverySnapshot(names.Values.ToArray(), false);
             }
-            catch (PlatformNotSupportedException)
-            {
-                return new PortDiscoverySnapshot(names.Values.ToArray(), false);
-            }
         }
 
         internal static PortDescription Describe(string port, string name, string identity, IEnumerable<string> hardwareIds)

@@ -165,6 +165,7 @@ internal class DOForcingHandler : ConnectionHandler
                 string message = LocalizationService.Format("Communication_UnexpectedResponseTypeFormat", responseFrame.ResType);
                 Message = message;
                 Finish(false);
+                return;
             }
         }
         else if (code == SerialPortInterface.RECEIVER_CODE.NO_RESPONSE)

@@ -45,7 +45,7 @@ namespace NORNEZO.Communication
             try
             {
                 DefrostForceGetter getter = new DefrostForceGetter(spi);
-                return new DefrostResult(await getter.GetDefrostForceInternal(), "", getter._defrostForce);
+                return new DefrostResult(await getter.GetDefrostForceInternal(), getter.Message, getter._defrostForce);
             }
             catch (Exception ex)
             {
