@@ -174,14 +174,19 @@ public class SerialProtocolTests : IDisposable
     [Fact]
     public async Task ParameterIsReadWithTwoCharacterCodeAndWrittenWithThree()
     {
-        AnswerWith((type, _) => type == RequestType.REQ_GET_PARAM_CFG
-            ? Frame(ResponseType.RE_REQ_GET_PARAM_CFG, BitConverter.GetBytes(-5))
-            : Frame(ResponseType.RE_REQ_SET_PARAM_CFG_NEW));
+        AnswerWith((type, _) => type switch
+        {
+            RequestType.REQ_GET_PARAM_CFG => Frame(ResponseType.RE_REQ_GET_PARAM_CFG, BitConverter.GetBytes(-5)),
+            RequestType.REQ_GET_PARAM_CFG_NEW => Frame(ResponseType.RE_REQ_GET_PARAM_CFG_NEW, BitConverter.GetBytes(77)),
+            _ => Frame(ResponseType.RE_REQ_SET_PARAM_CFG_NEW)
+        });
 
         ParameterResult read = await ParameterReader.GetParameter(_port, "q4");
         Result written = await ParameterSetter.SetParameter(_port, "nt1", 55, CancellationToken.None);
+        CfgResult cfg = await NewParamCfgGetter.GetParameterValue(_port);
 
         Assert.Equal(-5, read.Value);
+        Assert.Equal((true, 77), (cfg.Success, cfg.Value));
         Assert.True(written.Success);
         Assert.Equal(Encoding.ASCII.GetBytes("q4"), Requests[0].Data);
         Assert.Equal((RequestType.REQ_SET_PARAM_CFG_NEW, "nt17\0\0\0"), (Requests[1].Type, Encoding.ASCII.GetString(Requests[1].Data)));

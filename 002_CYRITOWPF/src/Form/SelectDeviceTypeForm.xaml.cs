@@ -100,6 +100,7 @@ namespace NORNEZO.Form
         private void Window_Closed(object sender, EventArgs e)
         {
             _isClosed = true;
+            _identificationPending = false;
             _identificationVersion++;
             ((System.Collections.Specialized.INotifyCollectionChanged)SerialPortComboBox.Items).CollectionChanged -= Ports_CollectionChanged;
             SerialPortComboBox.SelectionChanged -= PortSelection_Changed;

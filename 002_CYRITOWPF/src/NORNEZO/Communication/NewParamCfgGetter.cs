@@ -57,7 +57,7 @@ internal class NewParamCfgGetter : ConnectionHandler
         try
         {
             _tcs = new TaskCompletionSource<bool>();
-            var req = new REQ(RequestType.REQ_GET_DEV_NAME, []);
+            var req = new REQ(RequestType.REQ_GET_PARAM_CFG_NEW, []);
             _frameStack.AddLast(req);
             PopFrameStackAndSendIt();
             return await _tcs.Task;

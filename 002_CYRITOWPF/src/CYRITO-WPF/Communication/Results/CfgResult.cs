@@ -2,7 +2,7 @@ namespace NORNEZO.Communication.Results;
 
 internal class CfgResult : Result
 {
-    int Value { get; set; }
+    public int Value { get; set; }
     public CfgResult(bool success, string message, int value) : base(success, message)
     {
         Value = value;

@@ -64,7 +64,7 @@ namespace NORNEZO.View.NastawyControls
 
         private void HandleNumOfSensorChange()
         {
-            if(FC_numeric != null)
+            if(FC_numeric != null && FC_numeric.Value.HasValue)
             {
                 UpdateNumOfSensors(FC_numeric.Value.Value);
             }

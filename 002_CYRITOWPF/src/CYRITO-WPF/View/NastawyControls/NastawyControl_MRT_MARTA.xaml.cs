@@ -48,7 +48,7 @@ namespace NORNEZO.View.NastawyControls
 
         private void HandleNumOfSensorChange()
         {
-            if (FC_numeric != null) { UpdateNumOfSensors(FC_numeric.Value!.Value); }
+            if (FC_numeric != null && FC_numeric.Value.HasValue) { UpdateNumOfSensors(FC_numeric.Value!.Value); }
         }
     }
 }
