@@ -5,6 +5,7 @@ using NORNEZO.NFC.Commands;
 using NORNEZO.Localization;
 using NORNEZO.NFC.Enums;
 using NORNEZO.NFC.Interfaces;
+using NORNEZO.NFC.Protocol;
 using NORNEZO.NFC.Responses;
 using System.IO;
 
@@ -28,10 +29,10 @@ sealed class NFCReader
         {
             var request = command.Serialize();
             _transport.Write( request );
-            var report = new byte[ 64 ];
+            var report = new byte[ NFCFrame.BufferSize ];
             var bytesRead = _transport.Read( report );
 
-            return ParseResponse( command.Type, request[ 6 ], report, bytesRead );
+            return ParseResponse( command.Type, request[ NFCFrame.IdOffset ], report, bytesRead );
         }
         finally { _semaphore.Release(); }
     }
@@ -43,9 +44,9 @@ sealed class NFCReader
         {
             var request = command.Serialize();
             await _transport.WriteAsync( request, ct );
-            var report = new byte[ 64 ];
+            var report = new byte[ NFCFrame.BufferSize ];
             var bytesRead = await _transport.ReadAsync( report, ct );
-            return ParseResponse( command.Type, request[ 6 ], report, bytesRead );
+            return ParseResponse( command.Type, request[ NFCFrame.IdOffset ], report, bytesRead );
         }
         finally { _semaphore.Release(); }
     }

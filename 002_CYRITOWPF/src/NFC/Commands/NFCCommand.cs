@@ -72,13 +72,13 @@ namespace NORNEZO.NFC.Commands
         public byte[] Serialize()
         {
             var payload = Payload;
-            var buffer = new byte[64];
-            buffer[0] = 2;
-            NFCFrame.MagicWord.CopyTo(buffer, 1);
-            buffer[4] = (byte)(2 + payload.Length);
-            buffer[5] = (byte)Type;
-            buffer[6] = (byte)Interlocked.Increment(ref _messageId);
-            payload.CopyTo(buffer, 7);
+            var buffer = new byte[NFCFrame.BufferSize];
+            buffer[0] = NFCFrame.ReportNumberPCToReader;
+            NFCFrame.MagicWord.CopyTo(buffer, NFCFrame.HeaderOffset);
+            buffer[NFCFrame.SizeOffset] = (byte)(NFCFrame.TypeAndIdSize + payload.Length);
+            buffer[NFCFrame.TypeOffset] = (byte)Type;
+            buffer[NFCFrame.IdOffset] = (byte)Interlocked.Increment(ref _messageId);
+            payload.CopyTo(buffer, NFCFrame.DataOffset);
 
             return buffer;
         }

@@ -18,20 +18,20 @@ namespace NORNEZO.NFC.Responses
 
         internal static NFCResponse Parse(ReadOnlySpan<byte> report)
         {
-            if (report.Length < 7) throw new InvalidDataException(LocalizationService.GetString("Communication_IncompleteFrame"));
-            if (report[0] != 1 || !report.Slice(1, NFCFrame.MagicWord.Length).SequenceEqual(NFCFrame.MagicWord))
+            if (report.Length < NFCFrame.DataOffset) throw new InvalidDataException(LocalizationService.GetString("Communication_IncompleteFrame"));
+            if (report[0] != NFCFrame.ReportNumberReaderToPC || !report.Slice(NFCFrame.HeaderOffset, NFCFrame.MagicWord.Length).SequenceEqual(NFCFrame.MagicWord))
             {
                 throw new InvalidDataException(LocalizationService.GetString("Nfc_InvalidResponseHeader"));
             }
 
-            var length = report[4];
-            if (report.Length > 64 || length < 2 || length > report.Length - 5)
+            var length = report[NFCFrame.SizeOffset];
+            if (report.Length > NFCFrame.BufferSize || length < NFCFrame.TypeAndIdSize || length > report.Length - NFCFrame.TypeOffset)
             {
                 throw new InvalidDataException(LocalizationService.GetString("Nfc_InvalidResponseLength"));
             }
 
-            var type = (MessageType)report[5];
-            var payload = report.Slice(7, length - 2);
+            var type = (MessageType)report[NFCFrame.TypeOffset];
+            var payload = report.Slice(NFCFrame.DataOffset, length - NFCFrame.TypeAndIdSize);
             NFCResponse response = type switch
             {
                 MessageType.RE_HELLO => new ReHelloResponse(ValidatePayload(payload, 0, false)),
@@ -45,7 +45,7 @@ namespace NORNEZO.NFC.Responses
                 MessageType.RE_ERROR => new ReErrorResponse(ValidatePayload(payload, 1, false)),
                 _ => throw new InvalidDataException(LocalizationService.Format("Communication_UnexpectedResponseTypeFormat", $"0x{(byte)type:X2}")),
             };
-            response.MessageId = report[6];
+            response.MessageId = report[NFCFrame.IdOffset];
             return response;
         }
 
