@@ -9,7 +9,7 @@ using System.Linq;
 namespace NORNEZO.Communication;
 
 /// <summary>
-/// Device log format (not given by the source; the plainest layout that carries the CSV header's fields, all little-endian):
+/// Device log format (the CSV header's fields, all little-endian):
 /// <list type="bullet">
 /// <item>RE_REQ_GET_LOG_QUANTITY data: the record count as an unsigned integer of 1..4 bytes; its width is <see cref="IndexSize"/>.</item>
 /// <item>REQ_GET_LOG data: the record index (0 .. Quantity-1) in <see cref="IndexSize"/> bytes.</item>

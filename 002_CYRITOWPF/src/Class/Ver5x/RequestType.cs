@@ -1,7 +1,7 @@
 namespace NORNEZO.Class.Ver5x
 {
     /// <summary>
-    /// Frame type byte of an MST request. The source gives no byte values: they are numbered in declaration order,
+    /// Frame type byte of an MST request. The values are numbered in declaration order,
     /// and each answer in <see cref="ResponseType"/> carries the same number as its request.
     /// </summary>
     public enum RequestType

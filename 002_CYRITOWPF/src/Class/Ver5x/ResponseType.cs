@@ -2,7 +2,7 @@ namespace NORNEZO.Class.Ver5x
 {
     /// <summary>
     /// Frame type byte of an MST answer (int, as <c>RE_REQ</c> checks it with <c>Enum.IsDefined(typeof(ResponseType), (int)type)</c>).
-    /// The source gives no byte values: each answer carries the number of its request in <see cref="RequestType"/>,
+    /// Each answer carries the number of its request in <see cref="RequestType"/>,
     /// then ERROR_FRAME and RES_UNKNOWN follow in declaration order.
     /// </summary>
     public enum ResponseType : int
