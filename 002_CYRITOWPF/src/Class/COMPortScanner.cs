@@ -25,7 +25,7 @@ public class COMPortScanner : IDisposable
     }
 
     private readonly object scanLock = new();
-    private readonly System.Timers.Timer aTimer;
+    private readonly System.Timers.Timer scanTimer;
     private readonly Func<string[]> getPortNames;
     private readonly Func<PortDiscoverySnapshot> discover;
     private string[] ports = Array.Empty<string>();
@@ -41,8 +41,8 @@ public class COMPortScanner : IDisposable
     {
         getPortNames = portNames;
         discover = discovery;
-        aTimer = new System.Timers.Timer { Interval = 500, AutoReset = false };
-        aTimer.Elapsed += ATimerOnElapsed;
+        scanTimer = new System.Timers.Timer { Interval = 500, AutoReset = false };
+        scanTimer.Elapsed += ScanTimerOnElapsed;
     }
 
     public void StartScanning(Action onDeviceFound)
@@ -58,8 +58,8 @@ public class COMPortScanner : IDisposable
         {
             if (disposed) return;
             enabled = value;
-            if (enabled) aTimer.Start();
-            else aTimer.Stop();
+            if (enabled) scanTimer.Start();
+            else scanTimer.Stop();
         }
     }
 
@@ -71,7 +71,7 @@ public class COMPortScanner : IDisposable
             forceScan = true;
             if (selectSuggestedPortRequest is not null)
                 suggestedSelectionRequest = selectSuggestedPortRequest.Value;
-            aTimer.Start();
+            scanTimer.Start();
         }
     }
 
@@ -79,7 +79,7 @@ public class COMPortScanner : IDisposable
 
     public Action? onCyritoScanningFinished { get; set; }
 
-    private void ATimerOnElapsed(object sender, ElapsedEventArgs e)
+    private void ScanTimerOnElapsed(object sender, ElapsedEventArgs e)
     {
         bool scan; long? selectionRequest;
         lock (scanLock)
@@ -113,21 +113,21 @@ public class COMPortScanner : IDisposable
         finally
         {
             onCyritoScanningFinished?.Invoke();
-            lock (scanLock) { scanning = false; if (!disposed && (enabled || forceScan)) aTimer.Start(); }
+            lock (scanLock) { scanning = false; if (!disposed && (enabled || forceScan)) scanTimer.Start(); }
         }
     }
      
     public static bool IsCyritoDevice(string portName)
     {
-        var descritpion = GetFtdiPortDescription(portName);
+        var description = GetFtdiPortDescription(portName);
 
-        if (descritpion == null)
+        if (description == null)
         {
             return false;
         }
 
         // Check if portDescription = CYRITO FTDI and the port exists
-        return descritpion.Description.Contains("CYRITO FTDI") && SerialPortInterface.PortExists(portName);
+        return description.Description.Contains("CYRITO FTDI") && SerialPortInterface.PortExists(portName);
     }
 
     public class PortDescription : INotifyPropertyChanged
@@ -210,9 +210,9 @@ public class COMPortScanner : IDisposable
         status = ftdiDriver.GetDeviceList(ftdiDevices);
         if (status == FTDI.FT_STATUS.FT_OK)
         {
-            foreach (FTDI.FT_DEVICE_INFO_NODE portDescription in ftdiDevices)
+            foreach (FTDI.FT_DEVICE_INFO_NODE deviceInfo in ftdiDevices)
             {
-                status = ftdiDriver.OpenByLocation(portDescription.LocId);
+                status = ftdiDriver.OpenByLocation(deviceInfo.LocId);
                 if (status == FTDI.FT_STATUS.FT_OK)
                 {
                     try
@@ -220,8 +220,8 @@ public class COMPortScanner : IDisposable
                         string COMPort;
 
                         ftdiDriver.GetCOMPort(out COMPort);
-                        var isCyrito = portDescription.Description.Contains("CYRITO FTDI");
-                        ftdiPorts.Add(new PortDescription(COMPort, portDescription.Description, portDescription.ID.ToString(), isCyrito));
+                        var isCyrito = deviceInfo.Description.Contains("CYRITO FTDI");
+                        ftdiPorts.Add(new PortDescription(COMPort, deviceInfo.Description, deviceInfo.ID.ToString(), isCyrito));
                     }
                     finally
                     {
@@ -234,5 +234,5 @@ public class COMPortScanner : IDisposable
         return ftdiPorts;
     }
 
-    public void Dispose() { lock (scanLock) { if (disposed) return; disposed = true; enabled = false; aTimer.Stop(); aTimer.Dispose(); SnapshotReceived = null; onCyritoScanningStarted = null; onCyritoScanningFinished = null; } }
+    public void Dispose() { lock (scanLock) { if (disposed) return; disposed = true; enabled = false; scanTimer.Stop(); scanTimer.Dispose(); SnapshotReceived = null; onCyritoScanningStarted = null; onCyritoScanningFinished = null; } }
 }

@@ -6,9 +6,9 @@ public static class CursorHelper
     {
         System.Windows.Application.Current.Dispatcher.Invoke(() =>
         {
-            System.Windows.Input.Cursor? oldCursor = System.Windows.Input.Cursors.Wait;
-            System.Windows.Input.Mouse.OverrideCursor = oldCursor;
-            return oldCursor;
+            System.Windows.Input.Cursor? waitCursor = System.Windows.Input.Cursors.Wait;
+            System.Windows.Input.Mouse.OverrideCursor = waitCursor;
+            return waitCursor;
         });
     }
 

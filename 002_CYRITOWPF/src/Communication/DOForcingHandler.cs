@@ -48,8 +48,8 @@ internal class DOForcingHandler : ConnectionHandler
         try
         {
             DebugLogger.LogMethodEntry(nameof(SetDOs));
-            var getter = new DOForcingHandler(spi, dos);
-            return await getter.SetStates();
+            var setter = new DOForcingHandler(spi, dos);
+            return await setter.SetStates();
         }
         catch (Exception ex)
         {
@@ -138,11 +138,11 @@ internal class DOForcingHandler : ConnectionHandler
                 {
                     byte doNumber = requestFrame.Data[0];
                     byte forcedState = responseFrame.Data[0];
-                    byte comfirmedState = responseFrame.Data[1];
+                    byte confirmedState = responseFrame.Data[1];
                     var DO = DOs!.FirstOrDefault(d => (byte)d.DO_Number == doNumber);
                     if (DO is not null)
                     {
-                        DO.LastConfirmedState = comfirmedState == 1 ? DO_State.On : DO_State.Off;
+                        DO.LastConfirmedState = confirmedState == 1 ? DO_State.On : DO_State.Off;
                         DO.LastForcedState = (DO_State)forcedState;
                     }
                 }
@@ -162,8 +162,7 @@ internal class DOForcingHandler : ConnectionHandler
             }
             else
             {
-                string message = LocalizationService.Format("Communication_UnexpectedResponseTypeFormat", responseFrame.ResType);
-                Message = message;
+                Message = LocalizationService.Format("Communication_UnexpectedResponseTypeFormat", responseFrame.ResType);
                 Finish(false);
                 return;
             }

@@ -44,7 +44,7 @@ internal class DevStatusGetter : ConnectionHandler
         try
         {
             var getter = new DevStatusGetter(spi);
-            var success = await getter.GetPowerInternal();
+            var success = await getter.GetDevStatusInternal();
             return new DevStatusResult(success, getter.Message, getter._devStatus);
         }
         catch (Exception ex)
@@ -53,9 +53,9 @@ internal class DevStatusGetter : ConnectionHandler
         }
     }
 
-    private async Task<bool> GetPowerInternal()
+    private async Task<bool> GetDevStatusInternal()
     {
-        await PortSynchronization.LockAsync(nameof(GetPowerInternal));
+        await PortSynchronization.LockAsync(nameof(GetDevStatusInternal));
         try
         {
             _tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -71,7 +71,7 @@ internal class DevStatusGetter : ConnectionHandler
         }
         finally
         {
-            PortSynchronization.TryUnlock(nameof(GetPowerInternal));
+            PortSynchronization.TryUnlock(nameof(GetDevStatusInternal));
         }
     }
 }

@@ -48,8 +48,7 @@ internal class DeviceNameReader : ConnectionHandler
             var dnr = new DeviceNameReader(spi) { OperationCancellation = cancellationToken, DiagnosticLog = diagnostics };
             if (await dnr.ReadDeviceName())
             {
-                var deviceName = dnr._deviceName;
-                return new Result(true, deviceName);
+                return new Result(true, dnr._deviceName);
             }
             throw new Exception(LocalizationService.GetString("Communication_DeviceNameReadFailed"));
         }

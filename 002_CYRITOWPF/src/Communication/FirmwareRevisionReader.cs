@@ -33,8 +33,8 @@ internal class FirmwareRevisionReader : ConnectionHandler
     public static async Task<uint> GetFirmwareRevision(SerialPortInterface spi)
     {
         DebugLogger.LogMethodEntry(nameof(GetFirmwareRevision));
-        var cfg = new FirmwareRevisionReader(spi);
-        return await cfg.RetrieveFirmwareRevision();
+        var reader = new FirmwareRevisionReader(spi);
+        return await reader.RetrieveFirmwareRevision();
     }
 
     private async Task<uint> RetrieveFirmwareRevision()

@@ -40,8 +40,7 @@ internal class NewParamCfgGetter : ConnectionHandler
             var npcg = new NewParamCfgGetter(spi);
             if (await npcg.ReadParameter())
             {
-                var value = npcg._value;
-                return new CfgResult(true, npcg.Message, value);
+                return new CfgResult(true, npcg.Message, npcg._value);
             }
             throw new Exception(LocalizationService.GetString("Communication_ParameterReadFailed"));
         }

@@ -54,13 +54,9 @@ namespace NORNEZO.Communication
 
                 if (await tr.RetrieveTemperature())
                 {
-                    var t = (
-                        tr._temperatures[0],
-                        tr._temperatures[1],
-                        tr._temperatures[2]);
                     return new TemperatureResult(true,
                         LocalizationService.GetString("Common_Success"),
-                        ((short?)t.Item1, (short?)t.Item2, (short?)t.Item3));
+                        (tr._temperatures[0], tr._temperatures[1], tr._temperatures[2]));
                 }
                 return new TemperatureResult(false, tr.Message ?? LocalizationService.GetString("Communication_TemperaturesReadFailed"),
                          (null, null, null));

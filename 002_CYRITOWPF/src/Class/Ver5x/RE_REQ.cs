@@ -16,12 +16,12 @@ namespace NORNEZO.Class.Ver5x
         {
             ResType = type;
         }
-        private RE_REQ(byte size, byte type, ushort cRC) : base(size, type, cRC)
+        private RE_REQ(byte size, byte type, ushort crc) : base(size, type, crc)
         {
             ResType = ByteTypeToResponseType(type);
         }
 
-        private RE_REQ(byte size, byte type, ushort cRC, byte[] data) : base(size, type, cRC, data)
+        private RE_REQ(byte size, byte type, ushort crc, byte[] data) : base(size, type, crc, data)
         {
             ResType = ByteTypeToResponseType(type);
         }
@@ -75,8 +75,8 @@ namespace NORNEZO.Class.Ver5x
                     continue;
                 CRC = NORNEZO.Class.Ver5x.CRC.UpdateCrc16(CRC, bytes[i]);
             }
-            ushort CRCrecived = (ushort)((ushort)bytes[5] | (ushort)(bytes[6] << 8));
-            if (CRC != CRCrecived) 
+            ushort CRCReceived = (ushort)(bytes[5] | (bytes[6] << 8));
+            if (CRC != CRCReceived) 
             {
                 throw new FormatException(Localization.LocalizationService.GetString("Protocol_CrcError"));
             }

@@ -230,10 +230,10 @@ public class DEV_STATUS : INotifyPropertyChanged
             throw new Exception("Unknown DI_Reg");
         }
 
-        TemperatureSensorFault newTemperature = (TemperatureSensorFault)bytes[5];
-        if (EnumHelper.IsValidFlag(newTemperature))
+        TemperatureSensorFault newTemperatureSensorFault = (TemperatureSensorFault)bytes[5];
+        if (EnumHelper.IsValidFlag(newTemperatureSensorFault))
         {
-            TemperatureSensorFaultValue = newTemperature;
+            TemperatureSensorFaultValue = newTemperatureSensorFault;
         }
         else
         {
