@@ -15,8 +15,7 @@ namespace NORNEZO
 {
     public partial class App : Application
     {
-        private readonly Mutex _installationMutex = new(false,
-            @"CYRITO.Application.dbc74510-c204-4cfa-9248-406202bf2e96");
+        private readonly Mutex _installationMutex = new(false, InstallationMutexName);
         internal const string InstallationMutexName =
             @"CYRITO.Application.dbc74510-c204-4cfa-9248-406202bf2e96";
         private bool _userDataInitialized;

@@ -142,9 +142,8 @@ namespace NORNEZO
                 .Single(attribute => attribute.Key == "UiBuildTimeTicks")
                 .Value, CultureInfo.InvariantCulture);
             DateTime buildDateTime = new DateTime(buildTicks - (buildTicks % (2 * TimeSpan.TicksPerSecond)));
-            int timestampsFromDate = (buildDateTime.Date - new DateTime(2000, 1, 1)).Days;
-            string m_Str = LocalizationService.Format("Main_VersionFormat", appVersion, "1." + timestampsFromDate.ToString(CultureInfo.InvariantCulture));
-            version_lbl.Content = m_Str;
+            int daysSince2000 = (buildDateTime.Date - new DateTime(2000, 1, 1)).Days;
+            version_lbl.Content = LocalizationService.Format("Main_VersionFormat", appVersion, "1." + daysSince2000.ToString(CultureInfo.InvariantCulture));
         }
 
         void InitHandlers()
@@ -506,8 +505,8 @@ namespace NORNEZO
             SwitchLockBtn_img();
             nastawyComponent2.nastawyControl1.EnableNumerics(nastawyComponent2.EditionEnabled);
             nastawyComponent2.AwakeUI();
-            foreach (var destin in nastawyComponent2.nastawyControl1.DecNumericList)
-                destin.SetIsCheckBoxVisible(true);
+            foreach (var numeric in nastawyComponent2.nastawyControl1.DecNumericList)
+                numeric.SetIsCheckBoxVisible(true);
         }
 
         public void SwitchLockBtn_img()
@@ -532,8 +531,7 @@ namespace NORNEZO
             if (nastawWindow.ShowDialog() == true)
             {
                 var uploadButtonWasEnabled = nastawyComponent2.upload_btn.IsEnabled || !nastawyComponent2.IsDataExchangeInProgress;
-                NastawConf nastRes = nastawWindow.Nastaw;
-                nastawyComponent2.PopulateComponent(nastRes);
+                nastawyComponent2.PopulateComponent(nastawWindow.Nastaw);
                 nastawyComponent2.upload_btn.IsEnabled = uploadButtonWasEnabled;
                 SwitchLockBtn_img();
             }
@@ -684,8 +682,8 @@ namespace NORNEZO
         private void nastawyComponent2_Loaded(object sender, RoutedEventArgs e)
         {
             nastawyComponent2.ShowCheckBoxes = true;
-            foreach (var destin in nastawyComponent2.nastawyControl1.DecNumericList)
-                destin.SetIsCheckBoxVisible(true);
+            foreach (var numeric in nastawyComponent2.nastawyControl1.DecNumericList)
+                numeric.SetIsCheckBoxVisible(true);
         }
         public async void saveLogs_btn_Click(object sender, RoutedEventArgs e)
         {
@@ -771,8 +769,8 @@ namespace NORNEZO
                 HideOverlay();
                 if (res)
                 {
-                    foreach (var destDo in forceDOWindow.ViewModel.DOs)
-                        destDo.DO_State = destDo.LastForcedState;
+                    foreach (var output in forceDOWindow.ViewModel.DOs)
+                        output.DO_State = output.LastForcedState;
                     forceDOWindow.ShowDialog();
                 }
                 else

@@ -21,7 +21,7 @@ public class DSTConverter : IValueConverter
                     1 => Localization.LocalizationService.GetString("DateTime_DaylightSavingTime"),
                     var unknown => Localization.LocalizationService.Format("DateTime_UnknownTimeModeFormat", unknown)
                 },
-            var ss => ss?.ToString() ?? Localization.LocalizationService.GetString("DateTime_TimeModeError")
+            var other => other?.ToString() ?? Localization.LocalizationService.GetString("DateTime_TimeModeError")
         };
     }
 

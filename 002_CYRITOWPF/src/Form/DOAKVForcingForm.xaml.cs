@@ -167,8 +167,7 @@ namespace NORNEZO.Form
             {
                 await WriteParameterAsync("q4", mode, cancellationToken);
                 await WriteParameterAsync("y6", opening, cancellationToken);
-                int actual = await ReadParameterAsync("r6", cancellationToken);
-                Parameter_r6 = actual;
+                Parameter_r6 = await ReadParameterAsync("r6", cancellationToken);
                 _hasInputValues = true;
                 ErrorMessage = "";
                 return true;
@@ -270,8 +269,7 @@ namespace NORNEZO.Form
             IsBusy = true;
             try
             {
-                int actual = await ReadParameterAsync("r6", cancellationToken);
-                Parameter_r6 = actual;
+                Parameter_r6 = await ReadParameterAsync("r6", cancellationToken);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {

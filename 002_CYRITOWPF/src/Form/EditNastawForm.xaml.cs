@@ -146,7 +146,7 @@ namespace NORNEZO.Form
         {
             var deviceType = (EDeviceType)type_cb.SelectedValue;
 
-            if ((int)deviceType == 0)
+            if (deviceType == EDeviceType.MRT_6)
             {
                 bool? isRejestratorChecked = rejestrator_chbox.IsChecked;
                 if (isRejestratorChecked != null)

@@ -107,7 +107,7 @@ var kinds=new[]{RecorderChannelKind.Temperature,RecorderChannelKind.Digital,Reco
 for(int lane=0;lane<Plots.Length;lane++){
 var control=Plots[lane];var plot=control.Plot;var channels=ViewModel.Selected(kinds[lane]);
 double spacing=kinds[lane]==RecorderChannelKind.State?4:2;var labels=new ScottPlot.TickGenerators.NumericManual();var hoverTraces=new List<RecorderHoverTrace>();
-for(int i=0;i<channels.Length;i++){var channel=channels[i];double offset=(int)kinds[lane]==0?0:i*spacing;
+for(int i=0;i<channels.Length;i++){var channel=channels[i];double offset=kinds[lane]==RecorderChannelKind.Temperature?0:i*spacing;
 int colorIndex=RecorderChannels.All.ToList().FindIndex(item=>item.Id==channel.Channel.Id);bool legend=true;var segments=RecorderSeriesBuilder.Build(ViewModel.Dataset,ViewModel.Timeline,channel.Channel);
 hoverTraces.Add(new(channel.Name,kinds[lane],RecorderHoverLayer.FrozenBrush(_colors[colorIndex%_colors.Length]),offset,new(segments,kinds[lane]!=RecorderChannelKind.Temperature)));
 foreach(var series in segments){
@@ -131,7 +131,7 @@ plot.Axes.Bottom.TickGenerator=new ScottPlot.TickGenerators.NumericAutomatic{Lab
 plot.XLabel(LocalizationService.GetString("Recorder_SampleAxis"));}
 if(kinds[lane]==RecorderChannelKind.Temperature)plot.Axes.AutoScaleY();
 if(!reset&&current.HasValue)plot.Axes.SetLimitsX(current.Value.Left,current.Value.Right);
-else{var min=ViewModel.Timeline.Points.Min(p=>(double)p.X);var max=ViewModel.Timeline.Points.Max(p=>(double)p.X);var minimumPadding=ViewModel.Timeline.UsesCalendarTime?1d/1440:ViewModel.Timeline.UsesRelativeTime?1:0.5;var padding=Math.Max((max-min)*0.02,minimumPadding);plot.Axes.SetLimitsX(min-padding,max+padding);}
+else{var min=ViewModel.Timeline.Points.Min(p=>p.X);var max=ViewModel.Timeline.Points.Max(p=>p.X);var minimumPadding=ViewModel.Timeline.UsesCalendarTime?1d/1440:ViewModel.Timeline.UsesRelativeTime?1:0.5;var padding=Math.Max((max-min)*0.02,minimumPadding);plot.Axes.SetLimitsX(min-padding,max+padding);}
 }
 _extremaOverlay=new RecorderExtremaOverlay{IsVisible=ViewModel.ShowExtrema};TemperaturePlot.Plot.PlottableList.Add(_extremaOverlay);_extremaLeft=_extremaRight=double.NaN;
 foreach(var control in Plots)foreach(var other in Plots.Where(c=>c!=control))control.Plot.Axes.Link(other,true,false);
@@ -168,8 +168,8 @@ if(!limits.IsRealX||(_extremaLeft==limits.Left&&_extremaRight==limits.Right))ret
 _extremaLeft=limits.Left;_extremaRight=limits.Right;
 var markers=new List<RecorderExtremaMarker>();var summaries=new List<RecorderExtremaSummary>();
 var channels=ViewModel.Selected(RecorderChannelKind.Temperature);
-for(int lane=0;lane<channels.Length;lane++){
-var channel=channels[lane];var colorIndex=RecorderChannels.All.ToList().FindIndex(item=>item.Id==channel.Channel.Id);var color=_colors[colorIndex%_colors.Length];
+for(int i=0;i<channels.Length;i++){
+var channel=channels[i];var colorIndex=RecorderChannels.All.ToList().FindIndex(item=>item.Id==channel.Channel.Id);var color=_colors[colorIndex%_colors.Length];
 var plotColor=ScottPlot.Color.FromHex(color);
 var range=RecorderExtrema.Find(ViewModel.Dataset,ViewModel.Timeline,channel.Channel,limits.Left,limits.Right);
 var minimumTime=range is null?"":RecorderExtremaSummary.FormatTime(ViewModel.Dataset,ViewModel.Timeline,range.Minimum.RecordPosition);

@@ -374,10 +374,10 @@ namespace NORNEZO.Form
                 return;
             }
 
-            string sensorName = Util.GetBoardTypeName(suggested);
+            string deviceTypeName = Util.GetBoardTypeName(suggested);
             UseSuggestedDeviceButton.Content = LocalizationService.Format(
                 "DeviceSelection_UseSuggestedTypeFormat",
-                sensorName);
+                deviceTypeName);
             UseSuggestedDeviceButton.Visibility = Visibility.Visible;
         }
 

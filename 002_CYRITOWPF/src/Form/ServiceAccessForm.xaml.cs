@@ -71,10 +71,10 @@ public partial class ServiceAccessForm : Window
         var uploadButtonMargin = nastawyComponentService.upload_btn.Margin;
         uploadButtonMargin.Right = 15;
         nastawyComponentService.upload_btn.Margin = uploadButtonMargin;
-        var uploadPanelMargin = nastawyComponentService.upload_pb.Margin;
-        uploadPanelMargin.Left = 15;
-        uploadPanelMargin.Right = 15;
-        nastawyComponentService.upload_pb.Margin = uploadPanelMargin;
+        var uploadProgressMargin = nastawyComponentService.upload_pb.Margin;
+        uploadProgressMargin.Left = 15;
+        uploadProgressMargin.Right = 15;
+        nastawyComponentService.upload_pb.Margin = uploadProgressMargin;
     }
 
     private async Task RetrieveFirmwareRevision(SerialPortInterface spi)

@@ -250,13 +250,9 @@ namespace NORNEZO.Form
 
 				if (result.Success)
 				{
-					short? tempA1 = result.TempA1;
-					short? tempA2 = result.TempA2;
-					short? tempA3 = result.TempA3;
-
-					TempA1 = tempA1;
-					TempA2 = tempA2;
-					TempA3 = tempA3;
+					TempA1 = result.TempA1;
+					TempA2 = result.TempA2;
+					TempA3 = result.TempA3;
 					return true;
 				}
 

@@ -215,7 +215,7 @@ namespace NORNEZO.Interface
                 byte byteToAdd;
                 if (val < 0)
                 {
-                    byteToAdd = (byte)((decimal)256 + val);
+                    byteToAdd = (byte)(256 + val);
                 }
                 else
                 {

@@ -82,7 +82,7 @@ internal sealed class RecorderDiagnosticLog
             using var stream = OpenForAppend(path);
             int? number = null; bool missing = context.IsNumbered && !context.Numbers.TryGetValue(path, out _);
             if (context.IsNumbered) number = missing ? NextNumber(stream, context) : context.Numbers[path];
-            bool empty = stream.Length == 0; bool needsNewLine = false; if (!empty) { stream.Seek(-1, SeekOrigin.End); needsNewLine = stream.ReadByte() != (byte)'\n'; }
+            bool empty = stream.Length == 0; bool needsNewLine = false; if (!empty) { stream.Seek(-1, SeekOrigin.End); needsNewLine = stream.ReadByte() != '\n'; }
             stream.Seek(0, SeekOrigin.End); using var writer = new StreamWriter(stream, new UTF8Encoding(true), 4096, true);
             if (needsNewLine) writer.WriteLine();
             if (empty) { writer.WriteLine("REJESTRATOR CYRITO | " + time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)); writer.WriteLine("Indeksy rekordów liczone od 0."); }

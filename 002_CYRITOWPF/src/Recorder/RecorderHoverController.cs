@@ -238,7 +238,7 @@ internal sealed class RecorderHoverController : IDisposable
         {
             return "—";
         }
-        global::CYRITO.Recorder.RecorderTimestamp recordTime = dataset.Records[position].Time;
+        RecorderTimestamp recordTime = dataset.Records[position].Time;
         bool seconds = showSeconds || recordTime.Second != 0;
         string dateTimeFormat = seconds
             ? "yyyy-MM-dd HH:mm:ss"

@@ -236,8 +236,7 @@ namespace NORNEZO.Recorder
             if (Dataset == null || IsBusy) return;
             try
             {
-                var timeline = CYRITO.Recorder.RecorderTimeline.Build(Dataset, ReadReferenceYear(), AllowYearRollover);
-                Timeline = timeline; UpdateTimeNotice(); PlotChanged?.Invoke(this, EventArgs.Empty);
+                Timeline = CYRITO.Recorder.RecorderTimeline.Build(Dataset, ReadReferenceYear(), AllowYearRollover); UpdateTimeNotice(); PlotChanged?.Invoke(this, EventArgs.Empty);
                 Status = NORNEZO.Localization.LocalizationService.GetString("Recorder_TimeApplied");
             }
             catch (Exception ex) { Status = NORNEZO.Localization.LocalizationService.Format("Recorder_FailedFormat", ex.Message); }

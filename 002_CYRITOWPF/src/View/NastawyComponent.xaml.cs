@@ -540,7 +540,7 @@ namespace NORNEZO.View
 
                 byte[] readPassword = NFCPassword;
                 byte[] writePassword = NFCPassword;
-                var service = new NFCParameterService(new NFCService(1155, 22352));
+                var service = new NFCParameterService(new NFCService());
                 await service.WriteParametersAsync(layout, values, readPassword, writePassword);
                 FinishDataExchange(true, LocalizationService.Format("Message_WriteParametersCountFormat", values.Count), Conf);
             }
@@ -569,7 +569,7 @@ namespace NORNEZO.View
             {
                 byte[] password = NFCPassword;
                 var layout = new ParamREV1();
-                var service = new NFCParameterService(new NFCService(1155, 22352));
+                var service = new NFCParameterService(new NFCService());
                 var values = await service.ReadParametersAsync(layout, password);
 
                 DlDataNastaw.Clear();
@@ -939,7 +939,7 @@ namespace NORNEZO.View
                 else if (requestFrame.AwaitsValueResponse())
                 {
                     string code_name = GetParamNameFromRequest(requestFrame);
-                    decimal param_val = (decimal)(responseFrame.Data[0] | (responseFrame.Data[1] << 8) | (responseFrame.Data[2] << 16) | (responseFrame.Data[3] << 24)); // convert to int on size 4
+                    decimal param_val = responseFrame.Data[0] | (responseFrame.Data[1] << 8) | (responseFrame.Data[2] << 16) | (responseFrame.Data[3] << 24); // convert to int on size 4
 
                     if (DlConf.dataNastaw.ContainsKey(code_name))
                     {
@@ -1640,7 +1640,7 @@ namespace NORNEZO.View
                 return;
             }
 
-            DlConf.schemaVersion = 2;
+            DlConf.schemaVersion = SensorOffsetResolution.CurrentPresetSchemaVersion;
             DlConf.sensorOffsetDecimalModes = nc.GetSensorOffsetDecimalModes();
 
             if (ShouldUpdateMainNastawControl)
@@ -1910,16 +1910,16 @@ namespace NORNEZO.View
             if (senderButton == null) return;
             if (senderButton.Name == "SelectAllButton")
             {
-                foreach (var wd in nastawyControl1.DecNumericList)
+                foreach (var numeric in nastawyControl1.DecNumericList)
                 {
-                    wd.SetIsChecked(true);
+                    numeric.SetIsChecked(true);
                 }
             }
             else if (senderButton.Name == "ClearAllButton")
             {
-                foreach (var wd in nastawyControl1.DecNumericList)
+                foreach (var numeric in nastawyControl1.DecNumericList)
                 {
-                    wd.SetIsChecked(false);
+                    numeric.SetIsChecked(false);
                 }
             }
 

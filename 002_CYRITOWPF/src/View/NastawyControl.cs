@@ -297,7 +297,7 @@ namespace NORNEZO.View
                         ? registration.OriginalRowHeight
                         : new GridLength(0);
 
-                bool fullFlysky = requestedCapability.HasValue
+                bool canEdit = requestedCapability.HasValue
                                   ? fullModeEditingEnabled && AccessPolicy.Allows(mode, requestedCapability.Value)
                                   : mode == AccessMode.Full
                                     ? fullModeEditingEnabled
@@ -305,7 +305,7 @@ namespace NORNEZO.View
                 bool allowWrite = requestedCapability.HasValue
                                   ? AccessPolicy.Allows(mode, requestedCapability.Value)
                                   : mode == AccessMode.Full || usesParameterAccessProfile;
-                registration.Control.IsEnabled = visible && fullFlysky && !registration.IsReadOnly;
+                registration.Control.IsEnabled = visible && canEdit && !registration.IsReadOnly;
                 registration.Control.SetIsCheckBoxVisible(
                     showWriteSelection && visible && allowWrite && !registration.IsReadOnly);
             }

@@ -19,16 +19,16 @@ public sealed class NFCParameterViewModel : INotifyPropertyChanged
         ComboBoxItems = new ObservableCollection<ParameterOption>(
             _parameter.Options.Select(o => new ParameterOption
             {
-                Tag = (int)o.Tag,
+                Tag = o.Tag,
                 Content = o.Content
             }));
     }
 
     public string Code => _parameter.Code;
     public string Description => _parameter.Description;
-    public decimal Minimum => (decimal)_parameter.Minimum;
-    public decimal Maximum => (decimal)_parameter.Maximum;
-    public decimal DefaultValue => (decimal)_parameter.DefaultValue;
+    public decimal Minimum => _parameter.Minimum;
+    public decimal Maximum => _parameter.Maximum;
+    public decimal DefaultValue => _parameter.DefaultValue;
     public decimal Increment => _parameter.Increment;
     public string StringFormat => _parameter.StringFormat;
     public bool WithComboBox => _parameter.HasOptions;

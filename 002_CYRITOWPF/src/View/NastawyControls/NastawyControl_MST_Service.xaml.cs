@@ -536,16 +536,16 @@ namespace NORNEZO.View.NastawyControls
             _isBusy = true;
             try
             {
-                Result sdfr = await DefrostForceSetter.SetDefrostForceState(_serialPortInterface, defrostState);
+                Result defrostResult = await DefrostForceSetter.SetDefrostForceState(_serialPortInterface, defrostState);
 
-                if (sdfr.Success)
+                if (defrostResult.Success)
                 {
                     await UpdateDefrostForceInUI();
                     return true;
                 }
                 else
                 {
-                    Static.ShowErrorBox(LocalizationService.Format("Service_DefrostStateChangeFailedFormat", sdfr.Message));
+                    Static.ShowErrorBox(LocalizationService.Format("Service_DefrostStateChangeFailedFormat", defrostResult.Message));
                     return false;
                 }
             }
