@@ -62,7 +62,7 @@ namespace NORNEZO.Interface
         private readonly object _activeLock = new object();
         private readonly List<byte> _recvBuffer = new List<byte>();
 
-        private readonly int SIZE_INDX = 4;
+        private readonly int HEADER_SIZE = 4;
 
         private readonly FTDI ftdi = new FTDI();
 
@@ -607,7 +607,7 @@ namespace NORNEZO.Interface
             try
             {
                 int available = Port.BytesToRead;
-                if (available < SIZE_INDX) return;
+                if (available < HEADER_SIZE) return;
                 byte[] buffer = new byte[available];
                 Port.Read(buffer, 0, available);
 
@@ -615,7 +615,7 @@ namespace NORNEZO.Interface
                 if (buffer[0] != 0x4D || buffer[1] != 0x52 || buffer[2] != 0x54) return;
 
                 int replyFrameSize = buffer[3];
-                if (available - SIZE_INDX < replyFrameSize) return;
+                if (available - HEADER_SIZE < replyFrameSize) return;
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {

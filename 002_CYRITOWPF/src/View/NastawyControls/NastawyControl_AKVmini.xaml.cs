@@ -19,9 +19,6 @@ namespace NORNEZO.View.NastawyControls
             AddNumerics();
             SetDefaultValues();
             HandleNumOfSensorChange();
-
-            InitializeComponent();
-
         }
 
         private void AddNumerics()

@@ -72,7 +72,7 @@ namespace NORNEZO.View.NastawyControls {
                         ToolTip =  def.Description,
                         Code = def.Code,
                         HorizontalAlignment = HorizontalAlignment.Stretch,
-                        IsChecked = true == !def.IsReadOnly && def.Code is not ("nt" or "8i"),
+                        IsChecked = !def.IsReadOnly && def.Code is not ("nt" or "8i"),
 
                         Minimum = Convert.ToDecimal(def.Minimum),
                         Maximum = Convert.ToDecimal(def.Maximum),
