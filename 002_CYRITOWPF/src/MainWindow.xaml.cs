@@ -834,6 +834,8 @@ namespace NORNEZO
 
                     counterWindow.ShowDialog();
                 }
+                else
+                    counterWindow.Close();
 
             }
             catch (Exception ex)

@@ -192,6 +192,17 @@ public class SerialProtocolTests : IDisposable
         Assert.Equal((RequestType.REQ_SET_PARAM_CFG_NEW, "nt17\0\0\0"), (Requests[1].Type, Encoding.ASCII.GetString(Requests[1].Data)));
     }
 
+    [Fact]
+    public void RecorderSetIsNotSentWhenTheProgrammerCannotBeReset()
+    {
+        var codes = new List<SerialPortInterface.RECEIVER_CODE>();
+        var conf = new JSONConverter.NastawConf { deviceType = EDeviceType.MRT_6, deviceFeature = JSONConverter.NastawConf.DeviceFeature.REJESTRATOR };
+
+        _port.SendData(new decimal[] { 1, -2 }, conf, (_, code) => codes.Add(code)); // the FTDI stand-in has no device to open
+
+        Assert.Equal(SerialPortInterface.RECEIVER_CODE.FTDI_RESET_ERROR, Assert.Single(codes));
+    }
+
     // DeviceLogReader.SaveLogsAsync takes a WPF ProgressBar, so the test cannot call it: it writes the same CSV from the codec.
     [Fact]
     public async Task LogRecordsBecomeCsvRowsThatTheRecorderLoads()

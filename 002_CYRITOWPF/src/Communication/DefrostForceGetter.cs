@@ -67,8 +67,9 @@ namespace NORNEZO.Communication
 
                 return await _tcs.Task;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Message = ex.Message;
                 _tcs.TrySetResult(false);
                 return false;
             }

@@ -64,8 +64,9 @@ internal class DevStatusGetter : ConnectionHandler
             PopFrameStackAndSendIt();
             return await _tcs.Task;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Message = ex.Message;
             _tcs.TrySetResult(false);
             return false;
         }

@@ -61,7 +61,7 @@ namespace NORNEZO.Form
 
 		private void nastawConfFile_btn_Click(object sender, RoutedEventArgs e)
 		{
-			var openFileDialog = new OpenFileDialog
+			using var openFileDialog = new OpenFileDialog
 			{
 				Filter = LocalizationService.GetString("FileDialog_JsonFilter")
 			};

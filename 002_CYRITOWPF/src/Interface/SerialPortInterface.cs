@@ -235,21 +235,17 @@ namespace NORNEZO.Interface
         private bool RerunFTDI(PortEventHandler_old onError)
         {
             uint numOfDevices = 0;
-            if(ftdi.GetNumberOfDevices(ref numOfDevices) == FTDI.FT_STATUS.FT_OK)
+            if(ftdi.GetNumberOfDevices(ref numOfDevices) == FTDI.FT_STATUS.FT_OK && ftdi.OpenByIndex(0) == FTDI.FT_STATUS.FT_OK)
             {
-                ftdi.OpenByIndex(0);
-                ftdi.SetBitMode(0xf0, 0x20);
+                bool reset = ftdi.SetBitMode(0xf0, 0x20) == FTDI.FT_STATUS.FT_OK;
                 Thread.Sleep(100);
-                ftdi.SetBitMode(0xff, 0x20);
+                reset &= ftdi.SetBitMode(0xff, 0x20) == FTDI.FT_STATUS.FT_OK;
                 ftdi.Close();
-                return true;
+                if (reset) return true;
             }
-            else
-            {
-                FinishDataReceiving();
-                onError?.Invoke(this, RECEIVER_CODE.FTDI_RESET_ERROR);
-                return false;
-            }
+            FinishDataReceiving();
+            onError?.Invoke(this, RECEIVER_CODE.FTDI_RESET_ERROR);
+            return false;
         }
 
         public void SendData(decimal[] values, JSONConverter.NastawConf conf, PortEventHandler_old eventHandler)

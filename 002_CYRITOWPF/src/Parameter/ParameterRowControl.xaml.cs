@@ -24,8 +24,16 @@ namespace NORNEZO.Parameter
             // Handlery wpinane TUTAJ, nie w XAML  eliminuje race condition ze ValueChanged.
             PARAM_ComboBox.SelectionChanged += PARAM_ComboBox_SelectionChanged;
             PARAM_DecimalUpDown.ValueChanged += PARAM_DecimalUpDown_ValueChanged;
-            DependencyPropertyDescriptor.FromProperty(DecNumericExtension.IsCheckedProperty, typeof(Xceed.Wpf.Toolkit.DecimalUpDown))
-                .AddValueChanged(PARAM_DecimalUpDown, PARAM_DecimalUpDown_IsCheckedChanged);
+            var isCheckedDescriptor = DependencyPropertyDescriptor.FromProperty(DecNumericExtension.IsCheckedProperty, typeof(Xceed.Wpf.Toolkit.DecimalUpDown));
+            isCheckedDescriptor.AddValueChanged(PARAM_DecimalUpDown, PARAM_DecimalUpDown_IsCheckedChanged);
+            // The descriptor holds the numeric and this row while subscribed: let go while unloaded, catch up when loaded again.
+            Unloaded += (_, _) => isCheckedDescriptor.RemoveValueChanged(PARAM_DecimalUpDown, PARAM_DecimalUpDown_IsCheckedChanged);
+            Loaded += (_, _) =>
+            {
+                isCheckedDescriptor.RemoveValueChanged(PARAM_DecimalUpDown, PARAM_DecimalUpDown_IsCheckedChanged);
+                isCheckedDescriptor.AddValueChanged(PARAM_DecimalUpDown, PARAM_DecimalUpDown_IsCheckedChanged);
+                PARAM_DecimalUpDown_IsCheckedChanged(null, EventArgs.Empty);
+            };
         }
 
         // ------------------------------------------------------------------ //
@@ -242,10 +250,9 @@ namespace NORNEZO.Parameter
 
         private static void OnValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            (d as ParameterRowControl)?.UpdateHasNonDefaultValue();
             if (d is ParameterRowControl c && e.NewValue != null)
             {
-                c.UpdateHasNonDefaultValue();
-
                 if (!c._isSyncing)
                 {
                     try
@@ -276,10 +283,10 @@ namespace NORNEZO.Parameter
 
         private static void OnDefaultValueChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            (d as ParameterRowControl)?.UpdateHasNonDefaultValue();
             if (d is ParameterRowControl c && e.NewValue != null)
             {
                 c.PARAM_DecimalUpDown.DefaultValue = (decimal)e.NewValue;
-                c.UpdateHasNonDefaultValue();
             }
         }
 

@@ -19,7 +19,7 @@ namespace NORNEZO.Class.Ver5x
         [System.Flags]
         public enum FrameFlags
         {
-            HasData = 0
+            HasData = 1
         }
 
         protected BaseFrame(byte size,byte type, ushort crc, byte[] data)
